@@ -212,7 +212,8 @@ namespace Meltavik
         }
 
         /// A spawn cell at least minPathCells along the flow and out of the player's sight,
-        /// tried at random; failing that, the spawn cell furthest along the flow.
+        /// tried at random; failing that, the spawn cell furthest along the flow, out of sight
+        /// if any is.
         public Vector3 PickSpawn(Vector3 center, int minPathCells, int tries)
         {
             if (SpawnCells.Count == 0) return NearestWalkable(center);
@@ -222,9 +223,13 @@ namespace Meltavik
                 Vector3 p = Center(c.x, c.y);
                 if (PathCells(p) >= minPathCells && !LineOfSight(p, center)) return p;
             }
-            Vector3 best = Center(SpawnCells[0].x, SpawnCells[0].y); int bestPath = -1;
+            Vector3 best = Center(SpawnCells[0].x, SpawnCells[0].y); int bestScore = int.MinValue;
             foreach (Vector2Int c in SpawnCells)
-                if (_dist[c.x, c.y] > bestPath) { bestPath = _dist[c.x, c.y]; best = Center(c.x, c.y); }
+            {
+                Vector3 p = Center(c.x, c.y);
+                int score = _dist[c.x, c.y] + (LineOfSight(p, center) ? 0 : 10000);
+                if (score > bestScore) { bestScore = score; best = p; }
+            }
             return best;
         }
 

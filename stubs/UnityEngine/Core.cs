@@ -47,6 +47,15 @@ namespace UnityEngine
             StandIn.QueueDestroy(obj, t);
         }
 
+        public static T FindFirstObjectByType<T>() where T : Object
+        {
+            foreach (var go in StandIn.Objects)
+                if (go.activeInHierarchy)
+                    foreach (var c in go._components)
+                        if (!c._destroyed && c is T t && (!(c is Behaviour b) || b.enabled)) return t;
+            return null;
+        }
+
         public static void DestroyImmediate(Object obj) { if (!IsNull(obj)) obj.DestroyNow(); }
 
         public static void DontDestroyOnLoad(Object target)
@@ -65,7 +74,7 @@ namespace UnityEngine
         public string tag { get { return gameObject.tag; } set { gameObject.tag = value; } }
         public bool CompareTag(string t) { return gameObject.CompareTag(t); }
         public T GetComponent<T>() where T : class { return gameObject.GetComponent<T>(); }
-        public T GetComponentInChildren<T>() where T : class { return gameObject.GetComponentInChildren<T>(); }
+        public T GetComponentInChildren<T>(bool includeInactive = false) where T : class { return gameObject.GetComponentInChildren<T>(includeInactive); }
 
         /// <summary>Stand-in hook: the component has just been added to its GameObject.</summary>
         internal virtual void StandInAdded() { }
@@ -185,14 +194,14 @@ namespace UnityEngine
             return null;
         }
 
-        public T GetComponentInChildren<T>() where T : class
+        public T GetComponentInChildren<T>(bool includeInactive = false) where T : class
         {
             var own = GetComponent<T>();
             if (own != null) return own;
             foreach (var child in transform._children)
             {
-                if (!child.gameObject.activeInHierarchy) continue;
-                var found = child.gameObject.GetComponentInChildren<T>();
+                if (!includeInactive && !child.gameObject.activeInHierarchy) continue;
+                var found = child.gameObject.GetComponentInChildren<T>(includeInactive);
                 if (found != null) return found;
             }
             return null;
