@@ -5,6 +5,7 @@
 // URL is redirected.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Net.Http;
 using System.Text;
 using System.Threading;
@@ -19,8 +20,25 @@ namespace UnityEngine.Networking
         public static readonly Dictionary<string, string> HostMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         static int _inFlight;
-        // Requests sent and not finished; the frame loop follows real time while this is above 0.
+        static long _lastFinished = long.MinValue / 2;
+        // Requests sent and not finished.
         public static int InFlight { get { return Volatile.Read(ref _inFlight); } }
+
+        // How long the clock keeps following real time after a request finishes: longer than the relay's
+        // token minimum age (2 s), so an age the game measures between two requests (the panel's token
+        // fetched at open, its report posted later) is never shorter in real time than the game thinks.
+        const double RealTimeHoldSeconds = 3.0;
+
+        // True while a request is in flight or finished less than RealTimeHoldSeconds ago; the frame loop
+        // makes the clock follow real time while this holds.
+        public static bool HoldsRealTime
+        {
+            get
+            {
+                return InFlight > 0
+                    || Stopwatch.GetElapsedTime(Interlocked.Read(ref _lastFinished)).TotalSeconds < RealTimeHoldSeconds;
+            }
+        }
 
         static readonly HttpClient Client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
 
@@ -118,6 +136,7 @@ namespace UnityEngine.Networking
             finally
             {
                 cts.Dispose();
+                Interlocked.Exchange(ref _lastFinished, Stopwatch.GetTimestamp());
                 _done = true;
                 Interlocked.Decrement(ref _inFlight);
             }

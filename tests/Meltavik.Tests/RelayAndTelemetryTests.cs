@@ -54,18 +54,19 @@ namespace Meltavik.Tests
             return true;
         }
 
-        // Clicks the middle of the element the last repaint drew with exactly this text.
-        static void ClickText(PlayerHost host, string text)
+        // Clicks the middle of the first element the last repaint drew ("kind x,y,w,h text") that matches.
+        static void Click(PlayerHost host, Func<string, bool> which)
         {
-            Regex rect = new Regex(@"(-?[\d.]+),(-?[\d.]+),(-?[\d.]+),(-?[\d.]+)");
-            string line = host.Screen().Split('\n').Last(l => l.TrimEnd().EndsWith(" " + text) || l.TrimEnd().EndsWith("\"" + text + "\""));
-            Match m = rect.Match(line);
+            string line = host.Screen().Split('\n').First(which);
+            Match m = Regex.Match(line, @"(-?[\d.]+),(-?[\d.]+),(-?[\d.]+),(-?[\d.]+)");
             float x = float.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
             float y = float.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture);
             float w = float.Parse(m.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture);
             float h = float.Parse(m.Groups[4].Value, System.Globalization.CultureInfo.InvariantCulture);
             host.Command("click " + (int)(x + w / 2) + " " + (int)(y + h / 2));
         }
+
+        static void ClickText(PlayerHost host, string text) { Click(host, l => l.EndsWith(" " + text)); }
 
         static string[] Stored(RelayServer relay, string prefix)
         {
@@ -90,6 +91,7 @@ namespace Meltavik.Tests
             PlayerHost host = StartHost(NewDir(), relay.Port);
             try
             {
+                Onboarding.Dismiss();
                 host.Command("press F8");
                 host.Command("wait 0.2");
                 Assert.True(FeedbackPanel.IsOpen);
@@ -100,6 +102,7 @@ namespace Meltavik.Tests
                 Assert.Empty(Stored(relay, "feedback-"));
                 Assert.DoesNotContain("SENDING", host.Screen());
 
+                Click(host, l => l.StartsWith("field "));
                 host.Command("type drone clips through the pillars");
                 ClickText(host, "SEND REPORT");
                 Assert.True(Until(host, () => host.Screen().Contains("REPORT SENT")));
@@ -109,6 +112,7 @@ namespace Meltavik.Tests
                 Assert.Contains("\"message\":\"drone clips through the pillars\"", File.ReadAllText(file));
 
                 relay.Fail = 503;
+                Click(host, l => l.StartsWith("field "));
                 host.Command("type aim snaps late");
                 ClickText(host, "SEND REPORT");
                 Assert.True(Until(host, () => host.Screen().Contains("OFFLINE (503)")));
@@ -194,10 +198,12 @@ namespace Meltavik.Tests
 
         static readonly HttpClient Http = new HttpClient();
 
-        static string Token(RelayServer relay)
+        static HttpResponseMessage GetToken(RelayServer relay)
         {
-            return Http.GetStringAsync("http://127.0.0.1:" + relay.Port + "/api/feedback-token").Result;
+            return Http.GetAsync("http://127.0.0.1:" + relay.Port + "/api/feedback-token").Result;
         }
+
+        static string Token(RelayServer relay) { return Body(GetToken(relay)); }
 
         static HttpResponseMessage Post(RelayServer relay, string path, string json)
         {
@@ -242,7 +248,7 @@ namespace Meltavik.Tests
                 Assert.Equal(RelayServer.RateLimit, Stored(relay, "feedback-").Length);
 
                 relay.Fail = 503;
-                Assert.Equal(503, (int)Http.GetAsync("http://127.0.0.1:" + relay.Port + "/api/feedback-token").Result.StatusCode);
+                Assert.Equal(503, (int)GetToken(relay).StatusCode);
                 Assert.Equal(503, (int)Report(relay, "hi", tokens[1]).StatusCode);
             }
             finally { relay.Stop(); }

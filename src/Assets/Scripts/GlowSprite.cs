@@ -26,7 +26,7 @@ namespace Meltavik
             go.transform.localRotation = Quaternion.identity;
             go.transform.localScale = Vector3.one * size;
             var mr = go.GetComponent<MeshRenderer>();
-            mr.sharedMaterial = GameBootstrap.I.GlowMaterial(color, intensity);
+            mr.sharedMaterial = GameBootstrap.I != null ? GameBootstrap.I.GlowMaterial(color, intensity) : null;
             mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             mr.receiveShadows = false;
             var g = go.AddComponent<GlowSprite>();
