@@ -218,7 +218,7 @@ namespace Meltavik
       }
       else if (State == RunState.Extracted || State == RunState.Dead)
       {
-        if (!UiState.Blocking && Input.GetKeyDown(KeyCode.R)) { AutoDeploy = true; Restart(); }
+        if ((RunSummary.IsOpen ? !FeedbackPanel.IsOpen : !UiState.Blocking) && Input.GetKeyDown(KeyCode.R)) { AutoDeploy = true; Restart(); }
       }
     }
 

@@ -132,7 +132,6 @@ namespace Meltavik
                 if (e.type == EventType.MouseDown && e.button == 0 && r.Contains(e.mousePosition))
                 {
                     _dragSlider = id;
-                    e.Use();
                 }
                 if (_dragSlider == id)
                 {
