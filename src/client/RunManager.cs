@@ -387,7 +387,7 @@ namespace Meltavik
       for (int i = 0; i < orbs; i++)
       {
         Vector3 offset = new Vector3(Random.Range(-0.5f, 0.5f), 0f, Random.Range(-0.5f, 0.5f));
-        Orbs.Add(LootOrb.Create(e.transform.position + offset, each, _entityRoot));
+        LootOrb.Create(e.transform.position + offset, each, _entityRoot);
       }
 
       if (e.kind == Enemy.Kind.Warden)
@@ -397,7 +397,7 @@ namespace Meltavik
         for (int i = 0; i < 12; i++)
         {
           Vector3 offset = Random.insideUnitSphere * 2.5f; offset.y = 0f;
-          Orbs.Add(LootOrb.Create(e.transform.position + offset, 6f, _entityRoot));
+          LootOrb.Create(e.transform.position + offset, 6f, _entityRoot);
         }
       }
       else GameBootstrap.I.Shake(0.07f);

@@ -11,11 +11,12 @@ namespace Meltavik.Tests
     {
         public static string Dir() { return Path.Combine(Path.GetTempPath(), "mv-" + Guid.NewGuid()); }
 
-        /// <summary>A started player host on the data dir (a new one when null), the game's statics reset first.</summary>
+        /// <summary>A started player host on the data dir, the game's statics reset first. The relay host points at a
+        /// closed loopback port unless the args point it elsewhere, so no test leaves this machine.</summary>
         public static PlayerHost Host(string dir, TextWriter output = null, params string[] args)
         {
             ResetStatics();
-            var host = new PlayerHost(new[] { "-datapath", dir }.Concat(args).ToArray(), output ?? TextWriter.Null);
+            var host = new PlayerHost(new[] { "-datapath", dir, "-hosts", "relay.example=127.0.0.1:1" }.Concat(args).ToArray(), output ?? TextWriter.Null);
             host.Start();
             return host;
         }

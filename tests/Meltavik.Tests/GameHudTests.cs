@@ -26,9 +26,7 @@ namespace Meltavik.Tests
 
         static PlayerHost Boot(int salvage, StringWriter log)
         {
-            RunManager.AutoDeploy = false;
-            var host = new PlayerHost(new[] { "-datapath", DataDir(salvage) }, log);
-            host.Start();
+            var host = Fresh.Host(DataDir(salvage), log);
             Assert.True(host.Command("wait 0.5"));
             return host;
         }

@@ -468,7 +468,7 @@ namespace Meltavik
                 _fuse -= Time.deltaTime;
                 float f = 1f - Mathf.Clamp01(_fuse / FuseTime);
                 _kindScale = 1f + Mathf.Abs(Mathf.Sin(Time.time * (11f + 30f * f))) * 0.2f;
-                if (_fuse <= 0f) Explode();
+                if (_fuse <= 0f) { Explode(); Destroy(gameObject); }
                 return;
             }
             Move(dir * speed * Time.deltaTime);
