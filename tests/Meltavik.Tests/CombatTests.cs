@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using MeltavikPlayer;
@@ -21,17 +20,12 @@ public class CombatTests
     static Vector3 Ship => Pc.transform.position;
     static float Dist(Vector3 a, Vector3 b) => ArenaGrid.GroundDistance(a, b);
 
-    // Boots, skips the briefing, clicks DEPLOY (`hangar` runs first). No run sharing: a run
-    // posted at quit holds the next test's clock to real time.
-    static PlayerHost Deploy(TextWriter log = null, Action hangar = null)
+    // A deployed run on a new data dir (`hangar` runs before DEPLOY), seeded. No run sharing: a run posted at
+    // quit holds the next test's clock to real time.
+    static PlayerHost StartRun(Action hangar = null)
     {
-        var host = Fresh.Host(Fresh.Dir(), log);
-        host.Command("press Escape");
+        var host = Fresh.Deploy(Fresh.Dir(), hangar);
         Settings.ShareRuns = false;
-        hangar?.Invoke();
-        float[] r = host.Screen().Split('\n').First(l => l.EndsWith(" DEPLOY")).Split(' ')[1].Split(',').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
-        host.Command("click " + (int)(r[0] + r[2] / 2) + " " + (int)(r[1] + r[3] / 2));
-        Assert.Equal(RunState.Running, Rm.State);
         UnityEngine.Random.InitState(5);
         return host;
     }
@@ -69,7 +63,7 @@ public class CombatTests
     [Fact]
     public void ChaosSpawnsChasersAndBrutesFirstThenEveryKindWithElites()
     {
-        var host = Deploy();
+        var host = StartRun();
         RunManager.GodMode = true;
         var seen = new HashSet<Enemy>();
         Func<bool> look = () => { seen.UnionWith(Rm.Enemies.Where(e => e != null)); return false; };
@@ -92,7 +86,7 @@ public class CombatTests
     [Fact]
     public void ChaserFollowsTheFlowFieldRoundWallsAndFlayerBlinksIn()
     {
-        var host = Deploy();
+        var host = StartRun();
         Pc.Damage = 0f;
         host.Command("wait 0.5");
         Enemy chaser = Spawn(K.Chaser, Cell(c => !Arena.LineOfSight(c, Ship) && Dist(c, Ship) >= 7.5f && Arena.PathCells(c) is >= 6 and <= 12));
@@ -115,7 +109,7 @@ public class CombatTests
     [Fact]
     public void SpitterBoltHitsTheShipAndAWallStopsABolt()
     {
-        var host = Deploy();
+        var host = StartRun();
         Pc.Damage = 0f;
         host.Command("wait 0.7");
         Enemy spitter = Spawn(K.Spitter, InSight(10f, 13f));
@@ -136,12 +130,13 @@ public class CombatTests
     [Fact]
     public void BomberFusesNearTheShipAndKilledBombersChainTheirBlasts()
     {
-        var host = Deploy();
+        var host = StartRun();
         Pc.Damage = 0f;
         host.Command("wait 0.7");
         Enemy fused = Spawn(K.Bomber, InSight(7f, 9f));
         Assert.True(Run(host, 6f, () => Pc.Hp < 100f, fused), Arena.Name);
         Assert.Equal(70f, Pc.Hp);
+        Assert.True(fused == null, "the fused bomber outlived its blast");
 
         // On one line: ship 0, A 1, B 3 (A's 24 kills B, whose blast reaches the ship), C -3.
         Vector3 x = Vector3.right;
@@ -159,7 +154,7 @@ public class CombatTests
     [Fact]
     public void WardenBreachesAtChaos80ThenShiftsPhasesAndDropsItsHoard()
     {
-        var host = Deploy();
+        var host = StartRun();
         RunManager.GodMode = true; RunManager.AutoPick = true; Pc.Damage = 0f;
         Rm.Chaos = 79f;
         Spawn(K.Chaser, Ship + Vector3.right * 8f).TakeDamage(999f);
@@ -178,7 +173,7 @@ public class CombatTests
 
         var before = new HashSet<LootOrb>(Rm.Orbs);
         w.TakeDamage(1e6f);
-        var hoard = Rm.Orbs.Distinct().Where(o => !before.Contains(o)).ToList();
+        var hoard = Rm.Orbs.Where(o => !before.Contains(o)).ToList();
         Assert.Equal(7 + 12, hoard.Count);      // 42 loot in 7 orbs, and the 12-orb burst
         Assert.Equal(42f + 72f, hoard.Sum(o => o.value), 2);
         Spawn(K.Chaser, Ship + Vector3.right * 8f).TakeDamage(999f);
@@ -189,24 +184,24 @@ public class CombatTests
     [Fact]
     public void KillsDropSalvageOrbsThatTheShipPullsInWithinItsRadius()
     {
-        var host = Deploy();
+        var host = StartRun();
         Run(host, 0.7f, null);
         Rm.XpNext = 1e9f;
         Spawn(K.Brute, Ship + Vector3.right * 2f).TakeDamage(999f);
         Spawn(K.Chaser, Ship + Vector3.left * 2f, 0f, true).TakeDamage(999f);
         Spawn(K.Chaser, Ship + Vector3.forward * 12f).TakeDamage(999f);
         Assert.Equal(5 + 3 + 1, Rm.Orbs.Distinct().Count());
+        Assert.Equal(5 + 3 + 1, Rm.Orbs.Count);   // each orb listed once
         Run(host, 2f, null);
         Assert.Equal(8f, Rm.SalvageCarried, 3);   // brute 5 + elite chaser 3; the far orb stays
-        Assert.Single(Rm.Orbs.Where(o => o != null).Distinct());
+        Assert.Single(Rm.Orbs, o => o != null);
         host.Quit();
     }
 
     [Fact]
     public void KillXpOpensThreeDistinctOffersAndKeysPickAfterTheLock()
     {
-        var log = new StringWriter();
-        var host = Deploy(log);
+        var host = StartRun();
         Run(host, 0.5f, null);
         Spawn(K.Brute, Ship + Vector3.right * 8f).TakeDamage(999f);   // 9 xp
         host.Command("wait 0.02");
@@ -223,7 +218,7 @@ public class CombatTests
         Assert.Equal(RunState.Running, Rm.State);
         Assert.Equal(1f, Time.timeScale);
         Assert.Equal(new[] { title }, Rm.TakenTitles);
-        Assert.Contains("AUGMENT " + title, log.ToString());
+        Assert.Contains("AUGMENT " + title, File.ReadAllText(Path.Combine(Application.persistentDataPath, "Player.log")));   // the player log
 
         // Relics join the pool only once the banked total reaches their gate.
         Assert.Equal(13, Rm.RollUpgrades(16).Select(o => o.Id).Distinct().Count());
@@ -235,7 +230,7 @@ public class CombatTests
     [Fact]
     public void KillTimeAugmentsRepairAndDetonateWithoutChainDetonation()
     {
-        var host = Deploy();
+        var host = StartRun();
         Pc.ApplyUpgrade(UpgradeId.VampiricPlating, out _);
         Pc.ApplyUpgrade(UpgradeId.ExplosiveRounds, out _);
         Pc.Hp = 50f;
@@ -253,7 +248,7 @@ public class CombatTests
     [Fact]
     public void HitTimeAugmentsPierceCritAndChain()
     {
-        var host = Deploy();
+        var host = StartRun();
         foreach (Enemy e in Rm.Enemies.ToList()) UObject.DestroyImmediate(e.gameObject);
         Pc.ApplyUpgrade(UpgradeId.Pierce, out _);
         Vector3 x = Vector3.right, s = Cell(c => Arena.LineOfSight(c - x, c + x * 10f));
@@ -284,7 +279,7 @@ public class CombatTests
     [Fact]
     public void OverclockRaisesFireRateAsHullFallsAndTheSentryDroneShoots()
     {
-        var host = Deploy();
+        var host = StartRun();
         RunManager.AutoAim = true;
         host.Command("wait 0.7");
         Enemy target = Post(InSight(4f, 7f));
@@ -305,7 +300,7 @@ public class CombatTests
     [Fact]
     public void ForgeCapstonesSecondWindVolleyAndWakeWorkInTheRun()
     {
-        var host = Deploy(null, () => { for (int b = 0; b < 12; b++) PlayerPrefs.SetInt("vf_tree_" + b / 4 + "_" + (b % 4 + 1), 1); });
+        var host = StartRun(() => { for (int b = 0; b < 12; b++) PlayerPrefs.SetInt("vf_tree_" + b / 4 + "_" + (b % 4 + 1), 1); });
         Assert.True(Pc.SecondWind && Pc.Volley && Pc.HasWake);
         RunManager.AutoAim = true; RunManager.GodMode = true;
         Pc.CritChance = 0f;

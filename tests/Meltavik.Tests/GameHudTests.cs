@@ -1,8 +1,4 @@
-using System;
-using System.Globalization;
 using System.IO;
-using System.Linq;
-using System.Text.RegularExpressions;
 using Meltavik;
 using MeltavikPlayer;
 using Xunit;
@@ -17,7 +13,7 @@ namespace Meltavik.Tests
         // so the hangar is on screen from the first frame.
         static string DataDir(int salvage)
         {
-            string dir = Path.Combine(Path.GetTempPath(), "mv-" + Guid.NewGuid());
+            string dir = Fresh.Dir();
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "PlayerPrefs.txt"),
                 "i\tvf_total\t" + salvage + "\ni\tvf_briefed\t1\ni\tvf_tree_migrated\t1\n");
@@ -31,19 +27,6 @@ namespace Meltavik.Tests
             return host;
         }
 
-        // Clicks the centre of the first thing on screen whose text ends with `text`.
-        static void Click(PlayerHost host, string text)
-        {
-            string line = host.Screen().Split('\n').Select(l => l.TrimEnd('\r', ' ', '"'))
-                .FirstOrDefault(l => l.EndsWith(text, StringComparison.Ordinal));
-            Assert.True(line != null, "not on screen: " + text + "\n" + host.Screen());
-            Match m = Regex.Match(line, @"(-?[\d.]+),\s*(-?[\d.]+),\s*(-?[\d.]+),\s*(-?[\d.]+)");
-            Assert.True(m.Success, line);
-            float[] v = Enumerable.Range(1, 4).Select(i => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture)).ToArray();
-            Assert.True(host.Command(string.Format(CultureInfo.InvariantCulture, "click {0:0} {1:0}", v[0] + v[2] / 2f, v[1] + v[3] / 2f)));
-            Assert.True(host.Command("wait 0.1"));
-        }
-
         [Fact]
         public void ForgeClickBuysTiersInOrderFromBankedSalvage()
         {
@@ -52,10 +35,10 @@ namespace Meltavik.Tests
             {
                 Assert.Contains("DEPLOY", host.Screen());
                 Assert.True(GameHUD.ForgeOpen);
-                Click(host, "HULL PLATING");
+                Assert.True(Fresh.Click(host, "HULL PLATING"));
                 Assert.True(Meta.Owned(Branch.Bulwark, 1));
                 Assert.Equal(850, Meta.Total);
-                Click(host, "PLATE WELD");   // tier 2 is open once tier 1 is owned
+                Assert.True(Fresh.Click(host, "PLATE WELD"));   // tier 2 is open once tier 1 is owned
                 Assert.True(Meta.Owned(Branch.Bulwark, 2));
                 Assert.Equal(450, Meta.Total);
                 Assert.Contains("OWNED", host.Screen());
@@ -69,12 +52,12 @@ namespace Meltavik.Tests
             var host = Boot(500, new StringWriter());
             try
             {
-                Click(host, "PLATE WELD");   // affordable but tier 1 is not owned
+                Assert.True(Fresh.Click(host, "PLATE WELD"));   // affordable but tier 1 is not owned
                 Assert.False(Meta.Owned(Branch.Bulwark, 2));
                 Assert.Equal(500, Meta.Total);
-                Click(host, "HULL PLATING");
+                Assert.True(Fresh.Click(host, "HULL PLATING"));
                 Assert.Equal(350, Meta.Total);
-                Click(host, "PLATE WELD");   // unlocked now, but 400 > 350
+                Assert.True(Fresh.Click(host, "PLATE WELD"));   // unlocked now, but 400 > 350
                 Assert.False(Meta.Owned(Branch.Bulwark, 2));
                 Assert.Equal(350, Meta.Total);
             }
@@ -87,7 +70,7 @@ namespace Meltavik.Tests
             var host = Boot(0, new StringWriter());
             try
             {
-                Click(host, "DEPLOY");
+                Assert.True(Fresh.Click(host, "DEPLOY"));
                 Assert.Equal(RunState.Running, RunManager.I.State);
                 Assert.False(GameHUD.ForgeOpen);
                 Assert.True(host.Command("wait 1"));
@@ -109,7 +92,7 @@ namespace Meltavik.Tests
             var host = Boot(0, log);
             try
             {
-                Click(host, "DEPLOY");
+                Assert.True(Fresh.Click(host, "DEPLOY"));
                 RunManager.I.Xp = RunManager.I.XpNext;   // the next frame levels up
                 Assert.True(host.Command("wait 0.05"));
                 Assert.Equal(RunState.LevelUp, RunManager.I.State);
@@ -118,10 +101,10 @@ namespace Meltavik.Tests
                 string screen = host.Screen();
                 foreach (string key in new[] { "[1]", "[2]", "[3]" }) Assert.Contains(key, screen);
 
-                Click(host, title);                      // inside the 0.5 s decision lock
+                Assert.True(Fresh.Click(host, title));   // inside the 0.5 s decision lock
                 Assert.Equal(RunState.LevelUp, RunManager.I.State);
                 Assert.True(host.Command("wait 0.6"));
-                Click(host, title);
+                Assert.True(Fresh.Click(host, title));
                 Assert.Equal(RunState.Running, RunManager.I.State);
                 Assert.Equal(new[] { title }, RunManager.I.TakenTitles);
                 Assert.Contains("[MELTAVIK] AUGMENT " + title, log.ToString());

@@ -17,20 +17,9 @@ namespace Meltavik.Tests
         static string TextOf(string line) => line.Split(new[] { ' ' }, 3).ElementAtOrDefault(2);
         static bool Shows(PlayerHost host, string text) => Lines(host).Any(l => TextOf(l) == text);
 
-        // Clicks the centre of the last-drawn (front-most) element whose text is `text`; false once the game quit.
-        static bool Click(PlayerHost host, string text)
-        {
-            string line = Lines(host).LastOrDefault(l => TextOf(l) == text);
-            Assert.True(line != null, "not on screen: " + text + "\n" + host.Screen());
-            float[] v = line.Split(' ')[1].Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
-            return ClickAt(host, v[0] + v[2] / 2f, v[1] + v[3] / 2f);
-        }
-
-        static bool ClickAt(PlayerHost host, float x, float y) =>
-            host.Command(string.Format(CultureInfo.InvariantCulture, "click {0:0} {1:0}", x, y));
-
         // A click (no drag) at fraction t along a pause-menu slider.
-        static void ClickSlider(PlayerHost host, Rect r, float t) => Assert.True(ClickAt(host, r.x + r.width * t, r.center.y));
+        static void ClickSlider(PlayerHost host, Rect r, float t) =>
+            Assert.True(host.Command(string.Format(CultureInfo.InvariantCulture, "click {0:0} {1:0}", r.x + r.width * t, r.center.y)));
 
         // A first start with the briefing skipped: the hangar is on screen.
         static PlayerHost Hangar(string dir, StringWriter log = null)
@@ -38,14 +27,6 @@ namespace Meltavik.Tests
             var host = Fresh.Host(dir, log);
             Assert.True(host.Command("press Escape"));
             return host;
-        }
-
-        static void Deploy(PlayerHost host)
-        {
-            RunManager.GodMode = true;
-            Assert.True(host.Command("wait 0.1"));
-            Assert.True(Click(host, "DEPLOY"));
-            Assert.Equal(RunState.Running, RunManager.I.State);
         }
 
         // 2. Forge
@@ -92,7 +73,9 @@ namespace Meltavik.Tests
             host = Fresh.Host(dir);
             try
             {
-                Deploy(host);
+                RunManager.GodMode = true;
+                Assert.True(host.Command("wait 0.1"));   // the hangar on screen
+                Fresh.Deploy(host);
                 var p = PlayerController.I;
                 Assert.Equal(new[] { 130f, 130f, 0.25f, 12f * 1.07f, 2.4f * 1.08f, 0.10f, 7f * 1.05f, 4.5f * 1.14f, 1.2f },
                     new[] { p.MaxHp, p.Hp, RunManager.I.DeathRetain, p.Damage, p.FireRate, p.CritChance, p.MoveSpeed, p.PickupRadius, p.DashCooldown });
@@ -112,7 +95,8 @@ namespace Meltavik.Tests
             {
                 Assert.True(host.Command("press Escape"));   // the first Esc only skips the briefing
                 Assert.False(Onboarding.IsOpen || PauseMenu.IsOpen);
-                Deploy(host);
+                RunManager.GodMode = true;
+                Fresh.Deploy(host);
                 Assert.True(host.Command("wait 0.5"));
 
                 Assert.True(host.Command("press Escape"));
@@ -129,7 +113,7 @@ namespace Meltavik.Tests
                 Assert.True(RunManager.I.RunTime > t0 + 0.4f);
 
                 Assert.True(host.Command("press Escape"));
-                Assert.True(Click(host, "RESUME"));
+                Assert.True(Fresh.Click(host, "RESUME"));
                 Assert.False(PauseMenu.IsOpen || Time.timeScale != 1f);
             }
             finally { host.Quit(); }
@@ -146,9 +130,9 @@ namespace Meltavik.Tests
 
             ClickSlider(host, g.MusicSlider, 0.25f);   // a click with no drag sets the value
             ClickSlider(host, g.SfxSlider, 0.5f);
-            Assert.True(Click(host, "Fullscreen"));
-            Assert.True(Click(host, "SHARE RUN DATA"));
-            Assert.True(Click(host, "RESET IDENTITY"));
+            Assert.True(Fresh.Click(host, "Fullscreen"));
+            Assert.True(Fresh.Click(host, "SHARE RUN DATA"));
+            Assert.True(Fresh.Click(host, "RESET IDENTITY"));
 
             string newId = Settings.TesterId;
             Assert.NotEqual(oldId, newId);
@@ -173,15 +157,15 @@ namespace Meltavik.Tests
             try
             {
                 Assert.True(host.Command("press Escape"));
-                Assert.True(Click(host, "HOW TO PLAY"));
+                Assert.True(Fresh.Click(host, "HOW TO PLAY"));
                 Assert.True(Onboarding.IsOpen);
                 Assert.True(Shows(host, "GET IN, GET PAID, GET OUT"));
                 // GOT IT lies over SHARE RUN DATA: the click must not reach the menu beneath.
-                Assert.True(Click(host, "GOT IT — DEPLOY ME"));
+                Assert.True(Fresh.Click(host, "GOT IT — DEPLOY ME"));
                 Assert.False(Onboarding.IsOpen);
                 Assert.True(Settings.ShareRuns && PauseMenu.IsOpen);
 
-                Assert.True(Click(host, "REPORT A BUG  (F8)"));
+                Assert.True(Fresh.Click(host, "REPORT A BUG  (F8)"));
                 Assert.True(FeedbackPanel.IsOpen && Shows(host, "SEND REPORT") && !Shows(host, "PAUSED"));
                 Assert.True(host.Command("press Escape"));   // closes the feedback panel only
                 Assert.False(FeedbackPanel.IsOpen);
@@ -197,7 +181,7 @@ namespace Meltavik.Tests
             string dir = Fresh.Dir();
             var host = Hangar(dir);
             Assert.True(host.Command("press Escape"));
-            Assert.False(Click(host, "QUIT TO DESKTOP"));
+            Assert.False(Fresh.Click(host, "QUIT TO DESKTOP"));
             Assert.Equal(0, host.ExitCode);
             Assert.False(host.Command("wait 0.1"));
             Assert.Contains(File.ReadAllLines(Path.Combine(dir, "vf-trace.txt")), l => l.EndsWith("PAUSE quit requested from menu"));
@@ -216,7 +200,7 @@ namespace Meltavik.Tests
             Assert.True(Shows(host, "GET IN, GET PAID, GET OUT"));
             Assert.False(Shows(host, "DEPLOY"));
 
-            Assert.True(Click(host, "GOT IT — DEPLOY ME"));
+            Assert.True(Fresh.Click(host, "GOT IT — DEPLOY ME"));
             Assert.False(Onboarding.IsOpen || PauseMenu.IsOpen);
             Assert.True(Shows(host, "DEPLOY"));
             host.Quit();
@@ -253,7 +237,8 @@ namespace Meltavik.Tests
 
                 var voices = Enumerable.Range(0, 16).Select(i => Source("Voice" + i)).ToArray();
                 Assert.DoesNotContain(voices, v => v.isPlaying);
-                Deploy(host);
+                RunManager.GodMode = true;
+                Fresh.Deploy(host);
                 Assert.Contains(voices, v => v.isPlaying);
 
                 Assert.True(host.Command("press Escape"));
@@ -274,7 +259,8 @@ namespace Meltavik.Tests
                 Assert.True(SoundManager.Muted);
                 Assert.True(host.Command("press M") && !SoundManager.Muted);
 
-                Deploy(host);
+                RunManager.GodMode = true;
+                Fresh.Deploy(host);
                 Assert.True(host.Command("press M"));
                 Assert.Equal(0f, AudioListener.volume);
                 Assert.True(Shows(host, "MUTED  (M)"));
@@ -318,8 +304,7 @@ namespace Meltavik.Tests
             string path = Path.Combine(dir, "vf-trace.txt");
             var host = Hangar(dir);
             Assert.Equal(path, Trace.FilePath);
-            Deploy(host);
-            RunManager.GodMode = false;
+            Fresh.Deploy(host);
             Assert.True(host.Command("wait 1"));   // past the deploy grace
             PlayerController.I.TakeDamage(1000f);
             Assert.Equal(RunState.Dead, RunManager.I.State);

@@ -21,8 +21,6 @@ namespace Meltavik.Tests
     // messages rest on.
     public class RelayAndTelemetryTests
     {
-        static string NewDir() { return Path.Combine(Path.GetTempPath(), "mv-" + Guid.NewGuid()); }
-
         static int FreePort()
         {
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);
@@ -32,12 +30,23 @@ namespace Meltavik.Tests
             return port;
         }
 
+        static RelayServer StartRelay(int port)
+        {
+            RelayServer relay = new RelayServer(port, Fresh.Dir());
+            relay.Start();
+            return relay;
+        }
+
+        // A start pointed at the relay's port; `deploy` skips the first start's briefing and deploys, and level-ups
+        // pick themselves so a lethal hit always lands.
         static PlayerHost StartHost(string dir, int port, bool deploy = false)
         {
-            RunManager.AutoDeploy = deploy;
-            PlayerHost host = new PlayerHost(new[] { "-datapath", dir, "-hosts", "relay.example=127.0.0.1:" + port }, TextWriter.Null);
-            host.Start();
+            PlayerHost host = Fresh.Host(dir, null, "-hosts", "relay.example=127.0.0.1:" + port);
             host.Command("wait 0.5");
+            if (!deploy) return host;
+            RunManager.AutoPick = true;
+            host.Command("press Escape");
+            Fresh.Deploy(host);
             return host;
         }
 
@@ -54,20 +63,6 @@ namespace Meltavik.Tests
             return true;
         }
 
-        // Clicks the middle of the first element the last repaint drew ("kind x,y,w,h text") that matches.
-        static void Click(PlayerHost host, Func<string, bool> which)
-        {
-            string line = host.Screen().Split('\n').First(which);
-            Match m = Regex.Match(line, @"(-?[\d.]+),(-?[\d.]+),(-?[\d.]+),(-?[\d.]+)");
-            float x = float.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
-            float y = float.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture);
-            float w = float.Parse(m.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture);
-            float h = float.Parse(m.Groups[4].Value, System.Globalization.CultureInfo.InvariantCulture);
-            host.Command("click " + (int)(x + w / 2) + " " + (int)(y + h / 2));
-        }
-
-        static void ClickText(PlayerHost host, string text) { Click(host, l => l.EndsWith(" " + text)); }
-
         static string[] Stored(RelayServer relay, string prefix)
         {
             return Directory.GetFiles(relay.Store, prefix + "*.json");
@@ -77,18 +72,17 @@ namespace Meltavik.Tests
         static void Die(PlayerHost host)
         {
             host.Command("wait 2");
-            Until(host, () => {
+            Assert.True(Until(host, () => {
                 PlayerController.I.TakeDamage(PlayerController.I.MaxHp * 10f, "contact");
                 return RunManager.I.State == RunState.Dead;
-            }, 10);
+            }, 10));
         }
 
         [Fact]
         public void FeedbackPanelSendsAfterMinAgeShowsStoredIdAndKeepsTextOn503()
         {
-            RelayServer relay = new RelayServer(FreePort(), NewDir());
-            relay.Start();
-            PlayerHost host = StartHost(NewDir(), relay.Port);
+            RelayServer relay = StartRelay(FreePort());
+            PlayerHost host = StartHost(Fresh.Dir(), relay.Port);
             try
             {
                 Onboarding.Dismiss();
@@ -97,14 +91,14 @@ namespace Meltavik.Tests
                 Assert.True(FeedbackPanel.IsOpen);
 
                 // an empty message cannot be sent
-                ClickText(host, "SEND REPORT");
+                Assert.True(Fresh.Click(host, "SEND REPORT"));
                 host.Command("wait 3");
                 Assert.Empty(Stored(relay, "feedback-"));
                 Assert.DoesNotContain("SENDING", host.Screen());
 
-                Click(host, l => l.StartsWith("field "));
+                Assert.True(Fresh.Click(host, l => l.StartsWith("field ")));   // the message, drawn before the contact field
                 host.Command("type drone clips through the pillars");
-                ClickText(host, "SEND REPORT");
+                Assert.True(Fresh.Click(host, "SEND REPORT"));
                 Assert.True(Until(host, () => host.Screen().Contains("REPORT SENT")));
                 string file = Assert.Single(Stored(relay, "feedback-"));
                 string id = Path.GetFileNameWithoutExtension(file).Substring("feedback-".Length);
@@ -112,9 +106,9 @@ namespace Meltavik.Tests
                 Assert.Contains("\"message\":\"drone clips through the pillars\"", File.ReadAllText(file));
 
                 relay.Fail = 503;
-                Click(host, l => l.StartsWith("field "));
+                Assert.True(Fresh.Click(host, l => l.StartsWith("field ")));
                 host.Command("type aim snaps late");
-                ClickText(host, "SEND REPORT");
+                Assert.True(Fresh.Click(host, "SEND REPORT"));
                 Assert.True(Until(host, () => host.Screen().Contains("OFFLINE (503)")));
                 Assert.Contains("aim snaps late", host.Screen());
                 Assert.Single(Stored(relay, "feedback-"));
@@ -125,7 +119,7 @@ namespace Meltavik.Tests
         [Fact]
         public void RunJsonIsUploadedKeptWhileRelayDownResentAtNextStartAndNotSentWhenSharingOff()
         {
-            string dir = NewDir();
+            string dir = Fresh.Dir();
             int port = FreePort();
             PlayerHost host = StartHost(dir, port, deploy: true);
             Die(host);
@@ -135,8 +129,7 @@ namespace Meltavik.Tests
             Assert.True(File.Exists(Path.Combine(AnalyticsClient.PendingPath, id + ".json")));
             host.Quit();
 
-            RelayServer relay = new RelayServer(port, NewDir());
-            relay.Start();
+            RelayServer relay = StartRelay(port);
             host = StartHost(dir, port);
             try
             {
@@ -169,9 +162,8 @@ namespace Meltavik.Tests
         [Fact]
         public void KilledProcessSendsOneCrashReportWithPreviousLogCleanQuitNone()
         {
-            string dir = NewDir();
-            RelayServer relay = new RelayServer(FreePort(), NewDir());
-            relay.Start();
+            string dir = Fresh.Dir();
+            RelayServer relay = StartRelay(FreePort());
             try
             {
                 PlayerHost host = StartHost(dir, relay.Port, deploy: true);
@@ -220,8 +212,7 @@ namespace Meltavik.Tests
         [Fact]
         public void RelayRefusesEmptyOversizedYoungReusedForgedTooManyAndAnswers503WhenFailing()
         {
-            RelayServer relay = new RelayServer(FreePort(), NewDir());
-            relay.Start();
+            RelayServer relay = StartRelay(FreePort());
             try
             {
                 string[] tokens = Enumerable.Range(0, RelayServer.RateLimit + 1).Select(_ => Token(relay)).ToArray();
@@ -257,8 +248,7 @@ namespace Meltavik.Tests
         [Fact]
         public void RelayStoresAValidRunRecordAndRefusesAMissingKeyOrKillsTotalMismatch()
         {
-            RelayServer relay = new RelayServer(FreePort(), NewDir());
-            relay.Start();
+            RelayServer relay = StartRelay(FreePort());
             try
             {
                 RunRecord rec = new RunRecord

@@ -1,8 +1,5 @@
-using System;
 using System.Globalization;
 using System.IO;
-using System.Linq;
-using System.Text.RegularExpressions;
 using Meltavik;
 using MeltavikPlayer;
 using UnityEngine;
@@ -15,30 +12,6 @@ namespace Meltavik.Tests
     // channel, and the bank's limits.
     public class RunJobsTests
     {
-        // A first start, briefing skipped, DEPLOY clicked in the hangar.
-        static PlayerHost Deploy(string dir, Action beforeDeploy = null)
-        {
-            PlayerHost host = Fresh.Host(dir);
-            Assert.True(host.Command("press Escape"));
-            Assert.True(host.Command("wait 0.3"));
-            if (beforeDeploy != null) beforeDeploy();
-            Click(host, "DEPLOY");
-            Assert.Equal(RunState.Running, RunManager.I.State);
-            return host;
-        }
-
-        // Clicks the centre of the first thing on screen whose text ends with `text`.
-        static void Click(PlayerHost host, string text)
-        {
-            string line = host.Screen().Split('\n').Select(l => l.TrimEnd('\r', ' '))
-                .FirstOrDefault(l => l.EndsWith(" " + text, StringComparison.Ordinal));
-            Assert.True(line != null, "not on screen: " + text + "\n" + host.Screen());
-            Match m = Regex.Match(line, @"(-?[\d.]+),(-?[\d.]+),(-?[\d.]+),(-?[\d.]+)");
-            float[] v = Enumerable.Range(1, 4).Select(i => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture)).ToArray();
-            Assert.True(host.Command(string.Format(CultureInfo.InvariantCulture, "click {0:0} {1:0}", v[0] + v[2] / 2f, v[1] + v[3] / 2f)));
-            Assert.True(host.Command("wait 0.1"));
-        }
-
         static Vector3 Ship { get { return PlayerController.I.transform.position; } }
         static string TraceOf(string dir) { return File.ReadAllText(Path.Combine(dir, "vf-trace.txt")); }
 
@@ -67,7 +40,7 @@ namespace Meltavik.Tests
         public void FlyMovesSlidesAlongEdgesAndDashesFartherOnCooldown()
         {
             string dir = Fresh.Dir();
-            PlayerHost host = Deploy(dir);
+            PlayerHost host = Fresh.Deploy(dir);
             RunManager.GodMode = true;
             RunManager.AutoPick = true;
             try
@@ -105,7 +78,7 @@ namespace Meltavik.Tests
         public void OffDeckHullIsPutBackAfterItsToleranceAndRRecovers()
         {
             string dir = Fresh.Dir();
-            PlayerHost host = Deploy(dir);
+            PlayerHost host = Fresh.Deploy(dir);
             RunManager.GodMode = true;
             try
             {
@@ -134,8 +107,7 @@ namespace Meltavik.Tests
         [Fact]
         public void HoldingEOnThePadWhileTheWindowIsOpenExtractsAndBanksSalvage()
         {
-            string dir = Fresh.Dir();
-            PlayerHost host = Deploy(dir);
+            PlayerHost host = Fresh.Deploy(Fresh.Dir());
             RunManager.GodMode = true;
             RunManager.AutoPick = true;
             try
@@ -170,8 +142,7 @@ namespace Meltavik.Tests
         [Fact]
         public void WindowOpensOnItsCycleAndTheChannelNeedsPadWindowAndTime()
         {
-            string dir = Fresh.Dir();
-            PlayerHost host = Deploy(dir);
+            PlayerHost host = Fresh.Deploy(Fresh.Dir());
             RunManager.GodMode = true;
             RunManager.AutoPick = true;
             try
@@ -209,8 +180,7 @@ namespace Meltavik.Tests
         [Fact]
         public void BankingCapsAPayoutSaturatesTheTotalAndHappensOnce()
         {
-            string dir = Fresh.Dir();
-            PlayerHost host = Deploy(dir);
+            PlayerHost host = Fresh.Deploy(Fresh.Dir());
             try
             {
                 Meta.Total = Economy.MaxBalance - 10;
@@ -228,8 +198,7 @@ namespace Meltavik.Tests
         public void HullBreachEndsTheRunAndBanksTheInsuredShareOnly()
         {
             // No Bulwark T3: the haul is lost.
-            string dir = Fresh.Dir();
-            PlayerHost host = Deploy(dir);
+            PlayerHost host = Fresh.Deploy(Fresh.Dir());
             try
             {
                 RunManager.I.AddSalvage(200f);
@@ -242,7 +211,7 @@ namespace Meltavik.Tests
             finally { host.Quit(); }
 
             // Bulwark T1..T3 owned: 25% of what was carried is banked.
-            host = Deploy(Fresh.Dir(), () => { for (int t = 1; t <= 3; t++) PlayerPrefs.SetInt("vf_tree_0_" + t, 1); });
+            host = Fresh.Deploy(Fresh.Dir(), () => { for (int t = 1; t <= 3; t++) PlayerPrefs.SetInt("vf_tree_0_" + t, 1); });
             try
             {
                 Assert.Equal(130f, PlayerController.I.MaxHp);
@@ -258,14 +227,13 @@ namespace Meltavik.Tests
         [Fact]
         public void SummaryRedeploysOpensTheForgeReportsAndTakesR()
         {
-            string dir = Fresh.Dir();
-            PlayerHost host = Deploy(dir);
+            PlayerHost host = Fresh.Deploy(Fresh.Dir());
             try
             {
                 // REDEPLOY: the scene reloads straight into a new run.
                 Die(host);
                 RunManager before = RunManager.I;
-                Click(host, "REDEPLOY");
+                Assert.True(Fresh.Click(host, "REDEPLOY"));
                 Assert.NotSame(before, RunManager.I);
                 Assert.Equal(RunState.Running, RunManager.I.State);
                 Assert.Equal(2, Meta.Runs);
@@ -273,7 +241,7 @@ namespace Meltavik.Tests
                 // REPORT THIS RUN opens the feedback panel; R is the panel's then, not a redeploy.
                 Die(host);
                 before = RunManager.I;
-                Click(host, "REPORT THIS RUN");
+                Assert.True(Fresh.Click(host, "REPORT THIS RUN"));
                 Assert.True(FeedbackPanel.IsOpen);
                 Assert.Contains("SEND FEEDBACK", host.Screen());
                 Assert.True(host.Command("press R"));
@@ -290,7 +258,7 @@ namespace Meltavik.Tests
 
                 // OPEN THE FORGE: the scene reloads into the hangar.
                 Die(host);
-                Click(host, "OPEN THE FORGE");
+                Assert.True(Fresh.Click(host, "OPEN THE FORGE"));
                 Assert.Equal(RunState.Hangar, RunManager.I.State);
                 Assert.True(GameHUD.ForgeOpen);
                 Assert.Contains("DEPLOY", host.Screen());
