@@ -59,7 +59,8 @@ namespace MeltavikPlayer
             int dot = _executeMethod.LastIndexOf('.');
             Type type = typeof(Meltavik.GameBootstrap).Assembly.GetType(_executeMethod.Substring(0, dot), true);
             MethodInfo m = type.GetMethod(_executeMethod.Substring(dot + 1), BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
-            m.Invoke(null, null);
+            try { m.Invoke(null, null); }
+            catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException); Application.Quit(1); }
             _quit = true;
         }
 
