@@ -36,7 +36,7 @@ namespace UnityEngine
         }
     }
 
-    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13, LinuxEditor = 16 }
+    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13 }
     public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
 
     public static class Application
@@ -48,14 +48,11 @@ namespace UnityEngine
         /// <summary>Stand-in only: the folder that holds Assets/Resources (the build output).</summary>
         public static string StandInSourceDir { get { return AppContext.BaseDirectory; } }
         public static RuntimePlatform platform { get { return RuntimePlatform.LinuxPlayer; } }
-        public static bool isEditor { get { return false; } }
         public static string productName { get { return "Meltavik"; } }
         public static string companyName { get { return "Garrevia"; } }
         public static string unityVersion { get { return "6000.0.0f1"; } }
-        public static string version { get { return "0.15.3"; } }
         public static int targetFrameRate { get; set; } = -1;
         public static event LogCallback logMessageReceived;
-        public static event LogCallback logMessageReceivedThreaded;
         public static event Action quitting;
 
         public static void Quit() { Quit(0); }
@@ -68,7 +65,7 @@ namespace UnityEngine
             StandIn.ExitCode = exitCode;
         }
 
-        internal static void ResetEvents() { logMessageReceived = null; logMessageReceivedThreaded = null; quitting = null; }
+        internal static void ResetEvents() { logMessageReceived = null; quitting = null; }
         internal static void RaiseQuitting() { quitting?.Invoke(); }
 
         static readonly object _logLock = new object();
@@ -82,7 +79,6 @@ namespace UnityEngine
                 if (!string.IsNullOrEmpty(consoleLogPath))
                     File.AppendAllText(consoleLogPath, message + "\n" + (string.IsNullOrEmpty(stack) ? "" : stack + "\n") + "\n");
             }
-            logMessageReceivedThreaded?.Invoke(message, stack, type);
             logMessageReceived?.Invoke(message, stack, type);
         }
     }
@@ -92,7 +88,6 @@ namespace UnityEngine
         public static bool isDebugBuild { get { return false; } }
         public static void Log(object message) { Application.Log(Text(message), "", LogType.Log); }
         public static void LogWarning(object message) { Application.Log(Text(message), "", LogType.Warning); }
-        public static void LogError(object message) { Application.Log(Text(message), Environment.StackTrace, LogType.Error); }
         public static void LogException(Exception ex) { Application.Log(ex.GetType().FullName + ": " + ex.Message, ex.StackTrace ?? "", LogType.Exception); }
         static string Text(object message) { return message == null ? "Null" : message.ToString(); }
     }
@@ -144,9 +139,7 @@ namespace UnityEngine
             return sb.ToString();
         }
 
-        public static bool HasKey(string key) { return _prefs.ContainsKey(key); }
         public static void DeleteKey(string key) { _prefs.Remove(key); }
-        public static void DeleteAll() { _prefs.Clear(); }
         public static void SetInt(string key, int value) { _prefs[key] = value; }
         public static void SetFloat(string key, float value) { _prefs[key] = value; }
         public static void SetString(string key, string value) { _prefs[key] = value ?? ""; }
@@ -161,10 +154,9 @@ namespace UnityEngine
         public static int height { get; internal set; } = 720;
         public static bool fullScreen { get; set; }
         public static float dpi { get { return 96f; } }
-        public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None }
 
     public static class Cursor
     {

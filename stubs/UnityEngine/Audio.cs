@@ -76,8 +76,6 @@ namespace UnityEngine
         public bool loop;
         public float spatialBlend;
         public bool playOnAwake = true;
-        public bool mute;
-        public int priority = 128;
 
         bool _playing;
         float _playEnd, _oneShotEnd;
@@ -100,8 +98,6 @@ namespace UnityEngine
             _playing = true;
             _playEnd = clip != null ? Time.unscaledTime + Duration(clip, pitch) : 0f;
         }
-
-        public void Stop() { _playing = false; _oneShotEnd = 0f; }
 
         public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
         {

@@ -3,7 +3,7 @@
 // colour in its target texture, which is what ReadPixels then reads.
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
 
     public sealed class Camera : Behaviour
     {
@@ -14,7 +14,6 @@ namespace UnityEngine
         public Color backgroundColor = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
         public bool orthographic;
         public float orthographicSize = 5f;
-        public float depth;
         public bool allowHDR = true;
         public bool allowMSAA = true;
         public RenderTexture targetTexture;

@@ -8,8 +8,8 @@ using System.Globalization;
 namespace UnityEngine
 {
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, Repaint = 7, Layout = 8, Used = 12 }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum TextAnchor { UpperLeft, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerRight }
+    public enum FontStyle { Normal, Bold }
 
     public sealed class Event
     {
@@ -99,7 +99,6 @@ namespace UnityEngine
 
         static string F(float v) { return v.ToString("0.#", CultureInfo.InvariantCulture); }
 
-        public static void Label(Rect position, string text) { Record("label", position, text); }
         public static void Label(Rect position, string text, GUIStyle style) { Record("label", position, text); }
 
         /// <summary>Solid 1x1 fills are not recorded; pictures are.</summary>
@@ -111,7 +110,6 @@ namespace UnityEngine
 
         public static void SetNextControlName(string name) { _nextName = name; }
         public static void FocusControl(string name) { _pendingFocus = name; _focusName = null; _focusKey = null; }
-        public static string GetNameOfFocusedControl() { return _focusName ?? ""; }
 
         public static string TextField(Rect position, string text, GUIStyle style) { return DoText(position, text, false); }
         public static string TextArea(Rect position, string text, GUIStyle style) { return DoText(position, text, true); }

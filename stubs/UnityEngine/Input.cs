@@ -28,17 +28,11 @@ namespace UnityEngine
 
         public static string inputString { get; private set; } = "";
         public static Vector3 mousePosition { get { return new Vector3(GuiMouse.x, Screen.height - GuiMouse.y, 0f); } }
-        public static bool anyKey { get { return Live && _held.Count > 0; } }
-        public static bool anyKeyDown { get { return Live && _down.Count > 0; } }
 
         static bool Live { get { return _resetFrame != Time.frameCount; } }
 
         public static bool GetKey(KeyCode k) { return Live && _held.Contains(k); }
         public static bool GetKeyDown(KeyCode k) { return Live && _down.Contains(k); }
-        public static bool GetKeyUp(KeyCode k) { return Live && _up.Contains(k); }
-        public static bool GetMouseButton(int b) { return GetKey(KeyCode.Mouse0 + b); }
-        public static bool GetMouseButtonDown(int b) { return GetKeyDown(KeyCode.Mouse0 + b); }
-        public static bool GetMouseButtonUp(int b) { return GetKeyUp(KeyCode.Mouse0 + b); }
 
         /// <summary>Every key and button reads as released for the rest of this frame.</summary>
         public static void ResetInputAxes() { _resetFrame = Time.frameCount; }

@@ -8,20 +8,20 @@ using System.IO.Compression;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum AmbientMode { Skybox = 0, Trilight = 1 }
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
 }
 
 namespace UnityEngine
 {
-    public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
-    public enum LightType { Spot = 0, Directional = 1, Point = 2 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4 }
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+    public enum FogMode { ExponentialSquared = 3 }
+    public enum LightType { Directional = 1, Point = 2 }
+    public enum LightShadows { None = 0, Soft = 2 }
+    public enum MaterialGlobalIlluminationFlags { RealtimeEmissive = 1, EmissiveIsBlack = 4 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum RenderTextureFormat { ARGB32 = 0 }
+    public enum FilterMode { Bilinear = 1 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
     public enum CubemapFace { PositiveX = 0, NegativeX = 1, PositiveY = 2, NegativeY = 3, PositiveZ = 4, NegativeZ = 5 }
 
@@ -53,7 +53,6 @@ namespace UnityEngine
         readonly HashSet<string> _keywords = new HashSet<string>();
         public Shader shader;
         public MaterialGlobalIlluminationFlags globalIlluminationFlags = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
-        public int renderQueue = 2000;
         public Vector2 mainTextureScale = Vector2.one;
 
         public Material(Shader shader) { this.shader = shader; }
@@ -63,7 +62,6 @@ namespace UnityEngine
             shader = source.shader;
             name = source.name;
             globalIlluminationFlags = source.globalIlluminationFlags;
-            renderQueue = source.renderQueue;
             mainTextureScale = source.mainTextureScale;
             foreach (var kv in source._props) _props[kv.Key] = kv.Value;
             _keywords.UnionWith(source._keywords);
@@ -87,15 +85,12 @@ namespace UnityEngine
         public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
 
         public void SetFloat(string property, float value) { _props[property] = value; }
-        public float GetFloat(string property) { return Get<float>(property); }
         public void SetColor(string property, Color value) { _props[property] = value; }
         public Color GetColor(string property) { return Get<Color>(property); }
         public void SetTexture(string property, Texture value) { _props[property] = value; }
         public Texture GetTexture(string property) { return Get<Texture>(property); }
 
         public void EnableKeyword(string keyword) { _keywords.Add(keyword); }
-        public void DisableKeyword(string keyword) { _keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return _keywords.Contains(keyword); }
 
         /// <summary>Reads a .mat placeholder: a line "shader: NAME" (the Standard shader when absent).</summary>
         internal static Material FromFile(string path)
@@ -111,7 +106,6 @@ namespace UnityEngine
     {
         internal readonly Dictionary<string, Color> _colors = new Dictionary<string, Color>();
         public void SetColor(string name, Color value) { _colors[name] = value; }
-        public void Clear() { _colors.Clear(); }
     }
 
     public sealed class Mesh : Object
@@ -119,8 +113,6 @@ namespace UnityEngine
         Vector3[] _vertices = new Vector3[0];
         int[] _triangles = new int[0];
         Vector3[] _normals = new Vector3[0];
-        public Vector2[] uv = new Vector2[0];
-        public Color[] colors = new Color[0];
         public Rendering.IndexFormat indexFormat;
         public Bounds bounds;
 
@@ -130,10 +122,9 @@ namespace UnityEngine
             set { _vertices = (Vector3[])value.Clone(); RecalculateBounds(); }
         }
         public int[] triangles { get { return (int[])_triangles.Clone(); } set { _triangles = (int[])value.Clone(); } }
-        public Vector3[] normals { get { return (Vector3[])_normals.Clone(); } set { _normals = (Vector3[])value.Clone(); } }
 
         public void SetVertices(List<Vector3> inVertices) { vertices = inVertices.ToArray(); }
-        public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs.ToArray(); }
+        public void SetUVs(int channel, List<Vector2> uvs) { }
         public void SetTriangles(List<int> inTriangles, int submesh) { _triangles = inTriangles.ToArray(); }
 
         /// <summary>Per-vertex normals: the sum of the adjoining faces' normals, normalised.</summary>
@@ -162,13 +153,11 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } }
     }
 
     public class Renderer : Component
     {
         readonly Dictionary<string, Color> _block = new Dictionary<string, Color>();
-        public bool enabled = true;
         public Material sharedMaterial;
         public Rendering.ShadowCastingMode shadowCastingMode = Rendering.ShadowCastingMode.On;
         public bool receiveShadows = true;
@@ -240,7 +229,6 @@ namespace UnityEngine
     public sealed class Texture2D : Texture
     {
         readonly Color32[] _pixels;
-        public TextureFormat format { get; }
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
@@ -248,12 +236,10 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            format = textureFormat;
             _pixels = new Color32[width * height];
         }
 
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && x < width && y >= 0 && y < height) _pixels[y * width + x] = color; }
-        public Color GetPixel(int x, int y) { return _pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)]; }
         public void SetPixels32(Color32[] colors) { Array.Copy(colors, _pixels, _pixels.Length); }
 
         public void Apply() { }
@@ -351,20 +337,14 @@ namespace UnityEngine
     {
         /// <summary>The texture ReadPixels reads from.</summary>
         public static RenderTexture active;
-        public int depth;
-        public RenderTextureFormat format;
         public int antiAliasing = 1;
         /// <summary>Stand-in: what the last camera that rendered into it left there (its background colour).</summary>
         internal Color _content = Color.clear;
-
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             this.width = width;
             this.height = height;
-            this.depth = depth;
-            this.format = format;
         }
 
         public bool Create() { return true; }
