@@ -150,7 +150,7 @@ namespace Meltavik
 
         void OnGUI()
         {
-            if (!_open || !RunOver) return;
+            if (!_open || !RunOver || FeedbackPanel.IsOpen) return;
             RunManager run = RunManager.I;
             if (run == null) return;
 

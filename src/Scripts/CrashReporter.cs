@@ -39,6 +39,7 @@ namespace Meltavik {
 
         static CrashReporter _instance;
         static string _bootPrevRaw;
+        static bool _markerChecked;
         string _phase = "menu";
         string _startedAt;
         float _phaseSince;
@@ -92,11 +93,12 @@ namespace Meltavik {
             } catch (Exception e) { Trace.Log("CRASH reported-marker cleanup failed: " + e.Message); }
 
             try {
-                if (File.Exists(MarkerPath)) {
+                if (!_markerChecked && File.Exists(MarkerPath)) {
                     _previousRaw = File.ReadAllText(MarkerPath);
                     Trace.Log("CRASH dirty exit detected marker=" + MarkerPath + " bytes=" + (_previousRaw != null ? _previousRaw.Length : 0));
                 }
             } catch (Exception e) { Trace.Log("CRASH marker read failed: " + e.Message); }
+            _markerChecked = true;
 
             // The mirrored log tail is overwritten by the first marker write, so
             // read the previous session's copy before that happens.

@@ -575,6 +575,7 @@ namespace Meltavik
       FinalSalvage = banked;
       FinalCarried = SalvageCarried;
       if (banked > 0) { TotalSalvage = Economy.Add(Meta.Total, banked); Meta.Total = TotalSalvage; }
+      if (banked > BestRunSalvage) { BestRunSalvage = banked; Meta.Best = banked; }
       Meta.Runs = Runs;
       SoundManager.PlayKill(true);
       GameBootstrap.I.Shake(1.3f);

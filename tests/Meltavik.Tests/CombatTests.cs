@@ -273,6 +273,11 @@ public class CombatTests
         float dealt = 1000f - hit.hp;
         Assert.True(dealt >= 12f, "no hit");
         Assert.All(arc, e => Assert.Equal(dealt * 0.55f, 1000f - e.hp, 2));
+
+        // Ten bolts landed, most through pierce on two foes: ten shots hit, and the run record holds.
+        RunTelemetry.OnShotsFired(10);
+        Rm.OnDeath();
+        Assert.Null(RunTelemetry.LastRecord.Validate());
         host.Quit();
     }
 

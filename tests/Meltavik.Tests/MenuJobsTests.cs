@@ -298,7 +298,7 @@ namespace Meltavik.Tests
         // 18. Trace log
 
         [Fact]
-        public void TraceFileRecordsTheRunAndStartsFreshEachProcess()
+        public void TraceFileRecordsTheRunKeepsItOverAReloadAndStartsFreshEachProcess()
         {
             string dir = Fresh.Dir();
             string path = Path.Combine(dir, "vf-trace.txt");
@@ -309,6 +309,8 @@ namespace Meltavik.Tests
             PlayerController.I.TakeDamage(1000f);
             Assert.Equal(RunState.Dead, RunManager.I.State);
             string arena = GameBootstrap.Arena.Name;
+            Assert.True(host.Command("press R"));   // a reload appends
+            Assert.Equal(RunState.Running, RunManager.I.State);
             host.Quit();
 
             string[] lines = File.ReadAllLines(path);

@@ -160,7 +160,7 @@ namespace Meltavik.Tests
         }
 
         [Fact]
-        public void KilledProcessSendsOneCrashReportWithPreviousLogCleanQuitNone()
+        public void KilledProcessSendsOneCrashReportWithPreviousLogReloadAndCleanQuitNone()
         {
             string dir = Fresh.Dir();
             RelayServer relay = StartRelay(FreePort());
@@ -176,9 +176,12 @@ namespace Meltavik.Tests
                 string report = File.ReadAllText(Assert.Single(Stored(relay, "feedback-")));
                 Assert.Contains("\"category\":\"crash\"", report);
                 Assert.Contains("[prev]", report);
+                Assert.Contains("CRASH dirty exit detected", File.ReadAllText(Trace.FilePath));
                 host.Quit();
 
+                // a clean quit, and a scene reload in between: neither is a crash
                 host = StartHost(dir, relay.Port);
+                RunManager.I.Restart();
                 host.Command("wait 6");
                 host.Quit();
                 Assert.Single(Stored(relay, "feedback-"));

@@ -195,7 +195,7 @@ namespace Meltavik.Tests
         }
 
         [Fact]
-        public void HullBreachEndsTheRunAndBanksTheInsuredShareOnly()
+        public void HullBreachEndsTheRunAndBanksTheInsuredShareOnlyAsABest()
         {
             // No Bulwark T3: the haul is lost.
             PlayerHost host = Fresh.Deploy(Fresh.Dir());
@@ -219,6 +219,7 @@ namespace Meltavik.Tests
                 Die(host);
                 Assert.Equal(50, Meta.Total);
                 Assert.Equal(50f, RunManager.I.FinalSalvage);
+                Assert.Equal(50, Meta.Best);
                 Assert.Contains("HULL BREACH", host.Screen());
             }
             finally { host.Quit(); }
@@ -244,6 +245,7 @@ namespace Meltavik.Tests
                 Assert.True(Fresh.Click(host, "REPORT THIS RUN"));
                 Assert.True(FeedbackPanel.IsOpen);
                 Assert.Contains("SEND FEEDBACK", host.Screen());
+                Assert.True(host.Command("click 300 495"));   // the panel, over REDEPLOY beneath
                 Assert.True(host.Command("press R"));
                 Assert.Same(before, RunManager.I);
                 Assert.Equal(RunState.Dead, RunManager.I.State);

@@ -27,6 +27,7 @@ namespace Meltavik
 
         void Awake()
         {
+            Trace.Boot();
             I = this;
             Time.timeScale = 1f;
             Application.targetFrameRate = 144;
@@ -60,7 +61,6 @@ namespace Meltavik
             Settings.QaEphemeral = qa;
             RunTelemetry.SetQaLaunched(qa);
             AnalyticsClient.Install(this, qa, qaOffline);
-            Trace.Boot();
             Onboarding.ShowIfFirstRun();
             AnalyticsClient.OnBoot();
 #pragma warning disable 0162

@@ -10,6 +10,7 @@ namespace Meltavik
     public static class Trace
     {
         static string _path;
+        static bool _begun;
         public static string FilePath => _path ?? (_path = Path.Combine(Application.persistentDataPath, "vf-trace.txt"));
 
         /// <summary>Never throws: a broken trace must not break the game.</summary>
@@ -22,7 +23,8 @@ namespace Meltavik
         /// <summary>Fresh file per process; the stamp names what is running.</summary>
         public static void Boot()
         {
-            try { File.WriteAllText(FilePath, ""); } catch { }
+            if (!_begun) try { File.WriteAllText(FilePath, ""); } catch { }
+            _begun = true;
             Log("=== BOOT ===");
             Log("build=" + (Debug.isDebugBuild ? "DEVELOPMENT" : "RELEASE"));
             Log("unity=" + Application.unityVersion);

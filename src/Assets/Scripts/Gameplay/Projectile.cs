@@ -102,7 +102,7 @@ namespace Meltavik
                 Vector3 chainFrom = e.transform.position;
                 e.TakeDamage(dmgV, crit, source);
                 // 只有主炮才计入精准度（尾流/链电是附带伤害，分母是主炮子弹数）
-                if (source == "bolt") RunTelemetry.OnShotHit();
+                if (source == "bolt" && _hit.Count == 0) RunTelemetry.OnShotHit();
                 _hit.Add(e);
                 SoundManager.PlayHit();
 
