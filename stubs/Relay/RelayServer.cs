@@ -1,6 +1,6 @@
 // Stand-in for the game's relay server (https://relay.example), which these machines lack: the three
-// calls FeedbackPanel, CrashReporter and AnalyticsClient make, served over HTTP on 127.0.0.1 with the
-// checks done for real.
+// calls FeedbackPanel, CrashReporter and AnalyticsClient make, served over HTTP on 127.0.0.1 with
+// checks of its own.
 //   GET  /api/feedback-token  -> {t, nonce, sig}: t in unix ms, sig = HMAC-SHA256 of "t.nonce" under a
 //                                secret made at each start.
 //   POST /api/feedback        -> the report JSON with that token: signature, reuse and minimum age checked,

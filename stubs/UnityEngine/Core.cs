@@ -192,12 +192,6 @@ namespace UnityEngine
             return null;
         }
 
-        public static GameObject Find(string name)
-        {
-            foreach (var go in StandIn.Objects) if (!go._destroyed && go.name == name && go.activeInHierarchy) return go;
-            return null;
-        }
-
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
@@ -249,7 +243,6 @@ namespace UnityEngine
         }
 
         public Vector3 forward { get { return rotation * Vector3.forward; } set { rotation = Quaternion.LookRotation(value); } }
-        public Vector3 right { get { return rotation * Vector3.right; } }
 
         public Vector3 TransformPoint(Vector3 p) { return position + rotation * Vector3.Scale(lossyScale, p); }
         public Vector3 InverseTransformPoint(Vector3 p)
@@ -301,11 +294,6 @@ namespace UnityEngine
 
     public class YieldInstruction { }
 
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float seconds;
-    }
-
     public class WaitForSecondsRealtime : YieldInstruction
     {
         public float waitTime;
@@ -337,7 +325,6 @@ namespace UnityEngine
         bool Waiting()
         {
             if (_wait == null) return false;
-            if (_wait is WaitForSeconds) return Time.time < _until;
             if (_wait is WaitForSecondsRealtime) return Time.realtimeSinceStartup < _until;
             if (_wait is AsyncOperation op) return !op.isDone;
             if (_wait is Coroutine c) return !c.done;
@@ -361,9 +348,7 @@ namespace UnityEngine
                 object y = top.Current;
                 if (y is IEnumerator nested) { _stack.Push(nested); continue; }
                 _wait = y;
-                if (y is WaitForSeconds ws) _until = Time.time + ws.seconds;
                 if (y is WaitForSecondsRealtime wr) { _until = Time.realtimeSinceStartup + wr.waitTime; realtimeWait = true; }
-                if (y is Coroutine c && !c.done) return;
                 return;
             }
             Finish();

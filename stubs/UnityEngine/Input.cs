@@ -21,12 +21,10 @@ namespace UnityEngine
     {
         static readonly HashSet<KeyCode> _held = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> _down = new HashSet<KeyCode>();
-        static readonly HashSet<KeyCode> _up = new HashSet<KeyCode>();
         static readonly List<Event> _events = new List<Event>();
         static int _resetFrame = -1;
         internal static Vector2 GuiMouse;
 
-        public static string inputString { get; private set; } = "";
         public static Vector3 mousePosition { get { return new Vector3(GuiMouse.x, Screen.height - GuiMouse.y, 0f); } }
 
         static bool Live { get { return _resetFrame != Time.frameCount; } }
@@ -39,10 +37,9 @@ namespace UnityEngine
 
         internal static void Reset()
         {
-            _held.Clear(); _down.Clear(); _up.Clear(); _events.Clear();
+            _held.Clear(); _down.Clear(); _events.Clear();
             _resetFrame = -1;
             GuiMouse = Vector2.zero;
-            inputString = "";
         }
 
         internal static List<Event> TakeGuiEvents()
@@ -52,12 +49,11 @@ namespace UnityEngine
             return list;
         }
 
-        internal static void EndFrame() { _down.Clear(); _up.Clear(); inputString = ""; }
+        internal static void EndFrame() { _down.Clear(); }
 
         internal static void KeyDown(KeyCode k, char c)
         {
             if (k != KeyCode.None && _held.Add(k)) _down.Add(k);
-            if (c != '\0') inputString += c;
             if (k >= KeyCode.Mouse0 && k <= KeyCode.Mouse2)
                 _events.Add(new Event { type = EventType.MouseDown, button = k - KeyCode.Mouse0, mousePosition = GuiMouse });
             else
@@ -66,7 +62,7 @@ namespace UnityEngine
 
         internal static void KeyUp(KeyCode k)
         {
-            if (_held.Remove(k)) _up.Add(k);
+            _held.Remove(k);
             if (k >= KeyCode.Mouse0 && k <= KeyCode.Mouse2)
                 _events.Add(new Event { type = EventType.MouseUp, button = k - KeyCode.Mouse0, mousePosition = GuiMouse });
             else

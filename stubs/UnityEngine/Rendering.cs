@@ -82,13 +82,12 @@ namespace UnityEngine
         }
 
         public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
-        public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
+        public Texture mainTexture { set { SetTexture("_MainTex", value); } }
 
         public void SetFloat(string property, float value) { _props[property] = value; }
         public void SetColor(string property, Color value) { _props[property] = value; }
         public Color GetColor(string property) { return Get<Color>(property); }
         public void SetTexture(string property, Texture value) { _props[property] = value; }
-        public Texture GetTexture(string property) { return Get<Texture>(property); }
 
         public void EnableKeyword(string keyword) { _keywords.Add(keyword); }
 
@@ -112,7 +111,6 @@ namespace UnityEngine
     {
         Vector3[] _vertices = new Vector3[0];
         int[] _triangles = new int[0];
-        Vector3[] _normals = new Vector3[0];
         public Rendering.IndexFormat indexFormat;
         public Bounds bounds;
 
@@ -127,19 +125,8 @@ namespace UnityEngine
         public void SetUVs(int channel, List<Vector2> uvs) { }
         public void SetTriangles(List<int> inTriangles, int submesh) { _triangles = inTriangles.ToArray(); }
 
-        /// <summary>Per-vertex normals: the sum of the adjoining faces' normals, normalised.</summary>
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[_vertices.Length];
-            for (int i = 0; i + 2 < _triangles.Length; i += 3)
-            {
-                int a = _triangles[i], b = _triangles[i + 1], c = _triangles[i + 2];
-                Vector3 face = Vector3.Cross(_vertices[b] - _vertices[a], _vertices[c] - _vertices[a]).normalized;
-                n[a] += face; n[b] += face; n[c] += face;
-            }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            _normals = n;
-        }
+        /// <summary>Nothing reads normals without a renderer.</summary>
+        public void RecalculateNormals() { }
 
         public void RecalculateBounds()
         {
@@ -325,11 +312,9 @@ namespace UnityEngine
 
     public sealed class Cubemap : Texture
     {
-        readonly Color[][] _faces = new Color[6][];
-
         public Cubemap(int width, TextureFormat textureFormat, bool mipChain) { this.width = width; height = width; }
 
-        public void SetPixels(Color[] colors, CubemapFace face) { _faces[(int)face] = (Color[])colors.Clone(); }
+        public void SetPixels(Color[] colors, CubemapFace face) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 

@@ -15,8 +15,6 @@ namespace UnityEngine.Networking
 {
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError }
-
         public static readonly Dictionary<string, string> HostMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         static int _inFlight;
@@ -40,6 +38,9 @@ namespace UnityEngine.Networking
             }
         }
 
+        // A new start: no request's real-time hold carries over.
+        internal static void Reset() { Interlocked.Exchange(ref _lastFinished, long.MinValue / 2); }
+
         static readonly HttpClient Client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
 
         public string url;
@@ -54,7 +55,6 @@ namespace UnityEngine.Networking
         volatile bool _done;
 
         public long responseCode { get; private set; }
-        public Result result { get; private set; }
         public string error { get; private set; }
         public bool isDone { get { return _done; } }
 
@@ -116,18 +116,12 @@ namespace UnityEngine.Networking
                     byte[] body = await resp.Content.ReadAsByteArrayAsync(cts.Token);
                     if (downloadHandler != null) downloadHandler.data = body;
                     responseCode = (long)resp.StatusCode;
-                    if (responseCode >= 200 && responseCode < 300) result = Result.Success;
-                    else
-                    {
-                        result = Result.ProtocolError;
-                        error = "HTTP/1.1 " + responseCode + " " + resp.ReasonPhrase;
-                    }
+                    if (responseCode < 200 || responseCode >= 300) error = "HTTP/1.1 " + responseCode + " " + resp.ReasonPhrase;
                 }
             }
             catch (Exception e)
             {
                 responseCode = 0;
-                result = Result.ConnectionError;
                 error = _abort.IsCancellationRequested ? "Request aborted"
                     : cts.IsCancellationRequested ? "Request timeout"
                     : e is HttpRequestException ? "Cannot connect to destination host"

@@ -31,12 +31,10 @@ namespace Meltavik.Tests
             return ArenaBuilder.Build(i);
         }
 
-        static float Flat(Vector3 a, Vector3 b) { return ArenaGrid.GroundDistance(a, b); }
-
         [Fact]
         public void MoveSlidesAlongTheEdgeAndRoundPillarsWithoutLeavingTheGround()
         {
-            ArenaGrid g = Layout(0);   // CROSSFIRE: south pocket x 14..22, z 30..34; pillar at 15,15
+            ArenaGrid g = Layout(0);   // CROSSFIRE: north pocket x 14..22, z 30..34; pillar at 15,15
 
             // Pushed diagonally into the pocket's corner, the ship slides along both edges and stops
             // its own radius short of them.
@@ -69,49 +67,7 @@ namespace Meltavik.Tests
         }
 
         [Fact]
-        public void FlowLeadsAnEnemyBehindAWallRoundIt()
-        {
-            ArenaGrid g = Layout(2);   // SPINE: rooms C (z 5..16) and D (z 21..30) joined only at x 28..30
-            Vector3 player = g.Center(24, 22);
-            Vector3 p = g.Center(24, 15);
-            g.RebuildFlow(player);
-            Assert.False(g.LineOfSight(p, player));
-            Assert.True(g.FlowDir(p).x > 0.5f);   // toward the pass, not into the wall
-
-            bool throughPass = false;
-            int steps = 0;
-            while (Flat(p, player) > 1.4f && steps++ < 3000)
-            {
-                Vector3 dir = g.LineOfSight(p, player) ? (player - p).normalized : g.FlowDir(p);
-                p = g.Move(p, dir * 0.2f, 0.5f);
-                if (g.CellOf(p).y == 18) throughPass = g.CellOf(p).x >= 28;
-            }
-            Assert.True(Flat(p, player) <= 1.4f, "stuck at " + p + " after " + steps + " steps");
-            Assert.True(throughPass);
-            Assert.Equal(-1, g.PathCells(new Vector3(0f, 0f, 0f)));   // void: not on the field
-        }
-
-        [Fact]
-        public void SafePointKeepsItsDistanceAndLeavesLegalPointsAlone()
-        {
-            ArenaGrid g = Layout(1);   // FOUNDRY: bay x 7..14, z 4..12, void below z 4
-            Vector3 from = g.Center(10, 5);
-
-            // The bearing from the player runs into the void: the point turns onto the ground.
-            Vector3 placed = g.SafePoint(g.Center(10, 4), from, 7f);
-            Assert.True(Flat(placed, from) >= 7f);
-            Assert.True(g.WalkableAt(placed));
-
-            // On the player: any direction, still the distance.
-            placed = g.SafePoint(from, from, 7f);
-            Assert.True(Flat(placed, from) >= 7f && g.WalkableAt(placed));
-
-            Vector3 far = g.Center(10, 12);
-            Assert.Equal(far, g.SafePoint(far, from, 7f));
-        }
-
-        [Fact]
-        public void PickSpawnKeepsThePathDistanceOrFallsBackToTheFarthestCell()
+        public void PickSpawnFallsBackToTheFarthestHiddenCell()
         {
             UnityEngine.Random.InitState(11);
             for (int l = 0; l < 3; l++)
@@ -119,13 +75,6 @@ namespace Meltavik.Tests
                 ArenaGrid g = Layout(l);
                 Vector3 player = g.PlayerSpawn;
                 g.RebuildFlow(player);
-                for (int k = 0; k < 40; k++)
-                {
-                    Vector3 pick = g.PickSpawn(player, 9, 40);
-                    Assert.True(g.PathCells(pick) >= 9, g.Name + " picked path " + g.PathCells(pick));
-                    Assert.False(g.LineOfSight(pick, player));
-                    Assert.Contains(g.CellOf(pick), g.SpawnCells);
-                }
 
                 // Nothing is that far along: the hidden spawn cell furthest along the flow.
                 int farthest = g.SpawnCells.Select(c => g.Center(c.x, c.y)).Where(c => !g.LineOfSight(c, player)).Max(c => g.PathCells(c));

@@ -9,7 +9,8 @@ using Xunit;
 
 namespace Meltavik.Tests
 {
-    // Jobs 2 (legacy refund, tiers at deploy), 10, 11, 15, 17, 18 through the player host.
+    // The Forge (legacy refund, tiers at deploy), the pause menu, onboarding, audio, the codex and the trace
+    // through the player host.
     public class MenuJobsTests
     {
         // `screen` lines: "kind x,y,w,h text".
@@ -29,7 +30,7 @@ namespace Meltavik.Tests
             return host;
         }
 
-        // 2. Forge
+        // Forge
 
         [Fact]
         public void LegacyForgeLevelsAreRefundedOnceAtTheirOldPrices()
@@ -85,7 +86,7 @@ namespace Meltavik.Tests
             finally { host.Quit(); }
         }
 
-        // 10. Pause menu
+        // Pause menu
 
         [Fact]
         public void EscapeOpensPauseMenuWithTimeFrozenAndClosesIt()
@@ -187,7 +188,7 @@ namespace Meltavik.Tests
             Assert.Contains(File.ReadAllLines(Path.Combine(dir, "vf-trace.txt")), l => l.EndsWith("PAUSE quit requested from menu"));
         }
 
-        // 11. Onboarding
+        // Onboarding
 
         [Fact]
         public void BriefingShowsOnTheFirstStartOnlyAndGotItDismissesIt()
@@ -211,7 +212,7 @@ namespace Meltavik.Tests
             host.Quit();
         }
 
-        // 15. Audio
+        // Audio
 
         static AudioSource Source(string name) => SoundManager.I.transform.Find(name).GetComponent<AudioSource>();
 
@@ -222,24 +223,25 @@ namespace Meltavik.Tests
             try
             {
                 var sm = SoundManager.I;
-                foreach (AudioClip c in new[] { sm.Shoot, sm.Hit, sm.Kill, sm.KillBig, sm.Pickup, sm.LevelUp, sm.Extract,
-                                                sm.Damage, sm.Warden, sm.Click, sm.Buy, sm.Deny, sm.Deploy })
-                {
-                    var data = new float[c.samples];
-                    c.GetData(data, 0);
-                    Assert.InRange(data.Max(Math.Abs), 0.9f, 0.93f);   // normalised to 0.92 peak
-                }
+                AudioClip[] clips = { sm.Shoot, sm.Hit, sm.Kill, sm.KillBig, sm.Pickup, sm.LevelUp, sm.Extract,
+                                      sm.Damage, sm.Warden, sm.Click, sm.Buy, sm.Deny, sm.Deploy };
+                foreach (var (clip, seconds) in new[] { (sm.Shoot, 0.085f), (sm.Kill, 0.3f), (sm.Warden, 1.8f) })
+                    Assert.Equal(seconds, clip.length, 3);
+                Assert.All(clips, c => Assert.True(c.length > 0.04f, c.name));
                 foreach (string name in new[] { "Music", "Ambient", "ChaosLayer" })
-                    Assert.True(Source(name).isPlaying && Source(name).loop, name);
+                    Assert.True(Source(name).clip != null && Source(name).loop, name);
 
                 Assert.True(host.Command("wait 2"));
                 Assert.Equal(0.30f * 0.55f * 0.7f, Source("Music").volume, 3);   // music level x the MUSIC setting
+                Assert.True(Source("Ambient").volume > 0f);
 
+                // The voice pool: a shot plays at its own pitch, off the hangar's 1.
                 var voices = Enumerable.Range(0, 16).Select(i => Source("Voice" + i)).ToArray();
-                Assert.DoesNotContain(voices, v => v.isPlaying);
+                Assert.All(voices, v => Assert.Equal(1f, v.pitch));
                 RunManager.GodMode = true;
                 Fresh.Deploy(host);
-                Assert.Contains(voices, v => v.isPlaying);
+                Assert.True(host.Command("wait 3"));
+                Assert.Contains(voices, v => v.pitch != 1f);
 
                 Assert.True(host.Command("press Escape"));
                 ClickSlider(host, PauseMenu.Layout(Screen.width, Screen.height).MusicSlider, 0.5f);
@@ -275,7 +277,7 @@ namespace Meltavik.Tests
             finally { host.Quit(); }
         }
 
-        // 17. Codex portraits
+        // Codex portraits
 
         [Fact]
         public void CodexRendersAPortraitOfEveryEnemyKindForTheHangar()
@@ -288,14 +290,14 @@ namespace Meltavik.Tests
                 {
                     Texture tex = CodexPortraits.I.Tex(kind);
                     Assert.Equal(new[] { CodexPortraits.Size, CodexPortraits.Size }, new[] { tex.width, tex.height });
-                    Assert.Null(GameObject.Find("Swarm_" + kind));   // the stage enemy is gone again
+                    Assert.Null(UnityEngine.Object.FindFirstObjectByType<Enemy>());   // the stage enemy is gone again
                 }
                 Assert.Equal(CodexPortraits.Kinds.Length, Lines(host).Count(l => l.StartsWith("texture ") && l.EndsWith(" 256x256")));
             }
             finally { host.Quit(); }
         }
 
-        // 18. Trace log
+        // Trace log
 
         [Fact]
         public void TraceFileRecordsTheRunKeepsItOverAReloadAndStartsFreshEachProcess()

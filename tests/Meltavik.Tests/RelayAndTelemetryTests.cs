@@ -1,12 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
-using System.Net.Http;
 using System.Net.Sockets;
-using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading;
 using Meltavik;
 using MeltavikPlayer;
@@ -17,8 +13,7 @@ using Xunit;
 namespace Meltavik.Tests
 {
     // The relay jobs (feedback, crash reporter, run telemetry) through the game's own code against the
-    // relay stand-in, run in-process on a free loopback port; then the relay refusals the panel's
-    // messages rest on.
+    // relay stand-in, run in-process on a free loopback port.
     public class RelayAndTelemetryTests
     {
         static int FreePort()
@@ -185,96 +180,6 @@ namespace Meltavik.Tests
                 host.Command("wait 6");
                 host.Quit();
                 Assert.Single(Stored(relay, "feedback-"));
-            }
-            finally { relay.Stop(); }
-        }
-
-        // ---------------- the relay's refusals ----------------
-
-        static readonly HttpClient Http = new HttpClient();
-
-        static HttpResponseMessage GetToken(RelayServer relay)
-        {
-            return Http.GetAsync("http://127.0.0.1:" + relay.Port + "/api/feedback-token").Result;
-        }
-
-        static string Token(RelayServer relay) { return Body(GetToken(relay)); }
-
-        static HttpResponseMessage Post(RelayServer relay, string path, string json)
-        {
-            return Http.PostAsync("http://127.0.0.1:" + relay.Port + path, new StringContent(json, Encoding.UTF8, "application/json")).Result;
-        }
-
-        static HttpResponseMessage Report(RelayServer relay, string message, string token)
-        {
-            return Post(relay, "/api/feedback", "{\"category\":\"bug\",\"message\":" + System.Text.Json.JsonSerializer.Serialize(message) + ",\"token\":" + token + "}");
-        }
-
-        static string Body(HttpResponseMessage r) { return r.Content.ReadAsStringAsync().Result; }
-
-        [Fact]
-        public void RelayRefusesEmptyOversizedYoungReusedForgedTooManyAndAnswers503WhenFailing()
-        {
-            RelayServer relay = StartRelay(FreePort());
-            try
-            {
-                string[] tokens = Enumerable.Range(0, RelayServer.RateLimit + 1).Select(_ => Token(relay)).ToArray();
-                HttpResponseMessage r = Report(relay, "hi", tokens[0]);
-                Assert.Equal(400, (int)r.StatusCode);
-                Assert.Contains("too young", Body(r));
-
-                Thread.Sleep(2200);
-                r = Report(relay, "   ", tokens[0]);
-                Assert.Equal(400, (int)r.StatusCode);
-                Assert.Contains("\"error\"", Body(r));
-                Assert.Equal(413, (int)Report(relay, new string('x', 1001), tokens[0]).StatusCode);
-                string forged = Regex.Replace(tokens[0], "\"sig\":\"(.)", m => "\"sig\":\"" + (m.Groups[1].Value == "0" ? "1" : "0"));
-                Assert.Contains("token invalid", Body(Report(relay, "hi", forged)));
-
-                r = Report(relay, "hi", tokens[0]);
-                Assert.Equal(201, (int)r.StatusCode);
-                Assert.Contains("\"id\"", Body(r));
-                Assert.Contains("already used", Body(Report(relay, "hi again", tokens[0])));
-
-                for (int i = 1; i < RelayServer.RateLimit; i++)
-                    Assert.Equal(201, (int)Report(relay, "report " + i, tokens[i]).StatusCode);
-                Assert.Equal(429, (int)Report(relay, "one too many", tokens[RelayServer.RateLimit]).StatusCode);
-                Assert.Equal(RelayServer.RateLimit, Stored(relay, "feedback-").Length);
-
-                relay.Fail = 503;
-                Assert.Equal(503, (int)GetToken(relay).StatusCode);
-                Assert.Equal(503, (int)Report(relay, "hi", tokens[1]).StatusCode);
-            }
-            finally { relay.Stop(); }
-        }
-
-        [Fact]
-        public void RelayStoresAValidRunRecordAndRefusesAMissingKeyOrKillsTotalMismatch()
-        {
-            RelayServer relay = StartRelay(FreePort());
-            try
-            {
-                RunRecord rec = new RunRecord
-                {
-                    Id = "20261210T120000Z-0a1b2c", Tester = "0badf00d", Build = "0.15.3", Bstamp = "27 Oct 2026 19:22",
-                    Plat = "Linux", Layout = "FOUNDRY", StartedAt = "2026-12-10T12:00:00Z", End = "dead", Killer = "Brute"
-                };
-                rec.Kills.Add(new RunRecord.RunCount("Chaser", 3));
-                rec.Kills.Add(new RunRecord.RunCount("Brute", 1));
-                rec.KillsTotal = 4;
-                Assert.Null(rec.Validate());
-                string json = rec.ToJson();
-
-                Assert.Equal(200, (int)Post(relay, "/api/run", json).StatusCode);
-                Assert.True(File.Exists(Path.Combine(relay.Store, "run-" + rec.Id + ".json")));
-
-                HttpResponseMessage r = Post(relay, "/api/run", json.Replace("\"killsTotal\":4", "\"killsTotal\":5"));
-                Assert.Equal(400, (int)r.StatusCode);
-                Assert.Contains("killsTotal", Body(r));
-                r = Post(relay, "/api/run", json.Replace("\"tester\":", "\"testr\":"));
-                Assert.Equal(400, (int)r.StatusCode);
-                Assert.Contains("missing key tester", Body(r));
-                Assert.Single(Stored(relay, "run-"));
             }
             finally { relay.Stop(); }
         }

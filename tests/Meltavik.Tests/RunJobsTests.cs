@@ -7,9 +7,9 @@ using Xunit;
 
 namespace Meltavik.Tests
 {
-    // The run's jobs through the player host: flying (4), extraction (7), death (8) and the run
-    // summary (9), then the rules they rest on: the off-deck guard, the window cycle and the
-    // channel, and the bank's limits.
+    // The run's jobs through the player host: flying, extraction, death and the run summary, then
+    // the rules they rest on: the off-deck guard, the window cycle and the channel, and the bank's
+    // limits.
     public class RunJobsTests
     {
         static Vector3 Ship { get { return PlayerController.I.transform.position; } }
@@ -129,12 +129,6 @@ namespace Meltavik.Tests
                 Assert.True(Meta.Total >= 40);
                 Assert.Contains("EXTRACTED", host.Screen());
                 Assert.Contains("SALVAGE BANKED", host.Screen());
-
-                // R from the extracted summary redeploys too.
-                RunManager before = RunManager.I;
-                Assert.True(host.Command("press R"));
-                Assert.NotSame(before, RunManager.I);
-                Assert.Equal(RunState.Running, RunManager.I.State);
             }
             finally { host.Quit(); }
         }

@@ -46,7 +46,7 @@ namespace Meltavik
             Trace.Log("ANALYTICS boot pending=" + files.Length + " share=" + (Settings.ShareRuns ? 1 : 0) + " qa=" + (_qa ? 1 : 0));
             if (files.Length == 0 || !Settings.ShareRuns || _qaOffline || _host == null) return;
             Array.Sort(files, StringComparer.Ordinal);
-            _host.StartCoroutine(resendRoutine(files));
+            _host.StartCoroutine(ResendRoutine(files));
         }
 
         public static void OnRunFinished(RunRecord rec, string json, string validationError, bool qaLaunched)
@@ -57,7 +57,8 @@ namespace Meltavik
             if (_qaOffline) { Trace.Log("ANALYTICS run not sent id=" + id + " qa-offline"); return; }
 
             string path;
-            try {
+            try
+            {
                 Directory.CreateDirectory(PendingPath);
                 path = Path.Combine(PendingPath, id + ".json");
                 File.WriteAllText(path, json, new UTF8Encoding(false));
@@ -66,21 +67,21 @@ namespace Meltavik
 
             if (_host == null) { Trace.Log("ANALYTICS run kept id=" + id + " no host"); return; }
             Trace.Log("ANALYTICS run send id=" + id + " bytes=" + json.Length + " qa=" + (qaLaunched ? 1 : 0));
-            _host.StartCoroutine(postRoutine(path));
+            _host.StartCoroutine(PostRoutine(path));
         }
 
-        private static IEnumerator resendRoutine(string[] files)
+        private static IEnumerator ResendRoutine(string[] files)
         {
             for (int i = 0; i < files.Length; i++)
             {
                 Trace.Log("ANALYTICS resend " + Path.GetFileName(files[i]));
-                yield return postRoutine(files[i]);
+                yield return PostRoutine(files[i]);
             }
         }
 
         // POSTs one kept record; 2xx or a 400 (the relay will never take it)
         // removes the file, anything else keeps it for the next start.
-        private static IEnumerator postRoutine(string path)
+        private static IEnumerator PostRoutine(string path)
         {
             string name = Path.GetFileNameWithoutExtension(path);
             string json;
