@@ -110,7 +110,6 @@ namespace UnityEngine
     public sealed class Mesh : Object
     {
         Vector3[] _vertices = new Vector3[0];
-        int[] _triangles = new int[0];
         public Rendering.IndexFormat indexFormat;
         public Bounds bounds;
 
@@ -119,11 +118,11 @@ namespace UnityEngine
             get { return (Vector3[])_vertices.Clone(); }
             set { _vertices = (Vector3[])value.Clone(); RecalculateBounds(); }
         }
-        public int[] triangles { get { return (int[])_triangles.Clone(); } set { _triangles = (int[])value.Clone(); } }
+        public int[] triangles { set { } }
 
         public void SetVertices(List<Vector3> inVertices) { vertices = inVertices.ToArray(); }
         public void SetUVs(int channel, List<Vector2> uvs) { }
-        public void SetTriangles(List<int> inTriangles, int submesh) { _triangles = inTriangles.ToArray(); }
+        public void SetTriangles(List<int> inTriangles, int submesh) { }
 
         /// <summary>Nothing reads normals without a renderer.</summary>
         public void RecalculateNormals() { }
