@@ -261,8 +261,8 @@ namespace Meltavik
             verts.Add(new Vector3(center.x + w, center.y + hh, center.z + d));
             verts.Add(new Vector3(center.x - w, center.y + hh, center.z + d));
             int[] idx = {
-                0,3,2, 0,2,1, 4,5,6, 4,6,7, 0,1,5, 0,5,4,
-                3,7,6, 3,6,2, 0,4,7, 0,7,3, 1,2,6, 1,6,5
+                0,2,3, 0,1,2, 4,6,5, 4,7,6, 0,5,1, 0,4,5,
+                3,6,7, 3,2,6, 0,7,4, 0,3,7, 1,6,2, 1,5,6
             };
             for (int k = 0; k < idx.Length; k++) tris.Add(b + idx[k]);
         }

@@ -304,7 +304,7 @@ namespace Meltavik {
             yield return null;
             Previous prev;
             bool parsed = ParseMarker(_previousRaw, out prev);
-            string claim = ClaimMarker();
+            string claim = ClaimMarker(_previousRaw);
             if (!parsed && claim == null) {
                 Trace.Log("CRASH previous marker unreadable and unclaimable; discarded");
                 yield break;
@@ -448,7 +448,6 @@ namespace Meltavik {
 
         static List<string> PrevLogCandidates() {
             List<string> paths = new List<string>(4);
-            paths.Add(PrevTailPath);
             try {
                 string consoleLog = Application.consoleLogPath;
                 if (!string.IsNullOrEmpty(consoleLog)) {
@@ -465,7 +464,7 @@ namespace Meltavik {
                     if (platform == RuntimePlatform.OSXPlayer || platform == RuntimePlatform.OSXEditor) {
                         paths.Add(Path.Combine(new string[] { Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Library", "Logs", company, product, "Player-prev.log" }));
                     } else if (platform == RuntimePlatform.WindowsPlayer || platform == RuntimePlatform.WindowsEditor) {
-                        paths.Add(Path.Combine(new string[] { Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Low", company, product, "Player-prev.log" }));
+                        paths.Add(Path.Combine(new string[] { Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "Low", company, product, "Player-prev.log" }));
                     }
                 } catch (Exception) { }
             }
@@ -587,11 +586,11 @@ namespace Meltavik {
             Application.Quit(code);
         }
 
-        static string ClaimMarker() {
+        static string ClaimMarker(string raw) {
             try {
-                if (!File.Exists(MarkerPath)) return null;
+                if (string.IsNullOrEmpty(raw)) return null;
                 DeleteQuiet(ReportedPath);
-                File.Move(MarkerPath, ReportedPath);
+                WriteAtomic(ReportedPath, raw);
                 return ReportedPath;
             } catch (Exception e) {
                 Trace.Log("CRASH claim failed: " + e.Message);

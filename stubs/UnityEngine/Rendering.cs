@@ -105,6 +105,7 @@ namespace UnityEngine
     {
         internal readonly Dictionary<string, Color> _colors = new Dictionary<string, Color>();
         public void SetColor(string name, Color value) { _colors[name] = value; }
+        public void Clear() { _colors.Clear(); }
     }
 
     public sealed class Mesh : Object

@@ -272,8 +272,16 @@ namespace Meltavik.Tests
             Assert.True(dealt >= 12f, "no hit");
             Assert.All(arc, e => Assert.Equal(dealt * 0.55f, 1000f - e.hp, 2));
 
-            // Ten bolts landed, most through pierce on two foes: ten shots hit, and the run record holds.
-            RunTelemetry.OnShotsFired(10);
+            // With one foe left in reach the arc stops there: it never strikes a foe twice.
+            foreach (Enemy e in arc.Skip(1)) UObject.DestroyImmediate(e.gameObject);
+            float hitHp = hit.hp, arcHp = arc[0].hp;
+            Projectile.Spawn(s + x * 0.5f, x, Pc.ProjSpeed, Pc.Damage, 1f, 0, 0.3f).Step(0.05f);
+            dealt = hitHp - hit.hp;
+            Assert.True(dealt >= 12f, "no hit");
+            Assert.Equal(dealt * 0.55f, arcHp - arc[0].hp, 2);
+
+            // Eleven bolts landed, most through pierce on two foes: eleven shots hit, and the run record holds.
+            RunTelemetry.OnShotsFired(11);
             Rm.OnDeath();
             Assert.Null(RunTelemetry.LastRecord.Validate());
             host.Quit();

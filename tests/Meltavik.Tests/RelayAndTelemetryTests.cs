@@ -172,6 +172,15 @@ namespace Meltavik.Tests
                 Assert.Contains("\"category\":\"crash\"", report);
                 Assert.Contains("[prev]", report);
                 Assert.Contains("CRASH dirty exit detected", File.ReadAllText(Trace.FilePath));
+
+                // the crash report spent its token: a feedback report right after it fetches its own
+                Onboarding.Dismiss();
+                host.Command("press F8");
+                host.Command("wait 0.2");
+                Assert.True(Fresh.Click(host, l => l.StartsWith("field ")));
+                host.Command("type shots clip the rail");
+                Assert.True(Fresh.Click(host, "SEND REPORT"));
+                Assert.True(Until(host, () => host.Screen().Contains("REPORT SENT")));
                 host.Quit();
 
                 // a clean quit, and a scene reload in between: neither is a crash
@@ -179,9 +188,21 @@ namespace Meltavik.Tests
                 RunManager.I.Restart();
                 host.Command("wait 6");
                 host.Quit();
-                Assert.Single(Stored(relay, "feedback-"));
+                Assert.Equal(2, Stored(relay, "feedback-").Length);
             }
             finally { relay.Stop(); }
+        }
+
+        [Fact]
+        public void PreviousMenuSessionThatLeftNoLogIsNotReported()
+        {
+            string dir = Fresh.Dir();
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, CrashReporter.MarkerFileName), "{\"v\":1,\"phase\":\"menu\",\"runSeconds\":3,\"logTail\":[]}");
+            PlayerHost host = Fresh.Host(dir);
+            host.Command("wait 1");
+            host.Quit();
+            Assert.Contains("CRASH AUTO suppressed", File.ReadAllText(Path.Combine(dir, "vf-trace.txt")));
         }
     }
 }

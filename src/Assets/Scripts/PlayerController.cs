@@ -362,7 +362,7 @@ namespace Meltavik
             for (int i = 0; i < list.Count; i++)
             {
                 var e = list[i];
-                if (e == null) continue;
+                if (e == null || e.hp <= 0f) continue;
                 var d = e.transform.position - transform.position;
                 d.y = 0f;
                 float sq = d.sqrMagnitude;

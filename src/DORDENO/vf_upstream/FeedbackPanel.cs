@@ -1102,6 +1102,7 @@ namespace Meltavik
             // response body
             string id = tryGetJsonString(raw, "id");
             bool ok = code >= 200 && code < 300 && string.IsNullOrEmpty(err);
+            if (ok) { _tokenJson = null; _tokenAt = -9999f; }
             done(ok, !ok ? "http=" + code + " err=" + (err ?? "-") : (!string.IsNullOrEmpty(id) ? id : "sent"));
         }
 

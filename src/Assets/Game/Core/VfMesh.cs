@@ -7,21 +7,27 @@ namespace Meltavik
     /// new mesh.</summary>
     public static class VfMesh
     {
-        /// <summary>Regular octahedron: 6 verts, 8 tris.</summary>
+        /// <summary>Regular octahedron: 8 tris, 3 verts of its own each, so every facet
+        /// is lit flat.</summary>
         public static Mesh Octahedron()
         {
             var m = new Mesh { name = "VfOctahedron" };
-            m.vertices = new[]
+            var corners = new[]
             {
                 new Vector3(0, 1, 0), new Vector3(0, -1, 0),
                 new Vector3(1, 0, 0), new Vector3(-1, 0, 0),
                 new Vector3(0, 0, 1), new Vector3(0, 0, -1),
             };
-            m.triangles = new[]
+            var faces = new[]
             {
                 0, 4, 2, 0, 2, 5, 0, 5, 3, 0, 3, 4,
                 1, 2, 4, 1, 4, 3, 1, 3, 5, 1, 5, 2,
             };
+            var verts = new Vector3[faces.Length];
+            var tris = new int[faces.Length];
+            for (int i = 0; i < faces.Length; i++) { verts[i] = corners[faces[i]]; tris[i] = i; }
+            m.vertices = verts;
+            m.triangles = tris;
             m.RecalculateNormals();
             m.RecalculateBounds();
             return m;

@@ -131,7 +131,7 @@ namespace Meltavik
             RunManager run = RunManager.I;
             if (run == null) return;
             List<Enemy> enemies = run.Enemies;
-            Enemy cur = source;
+            List<Enemy> struck = new List<Enemy> { source };
             for (int n = 0; n < count; n++)
             {
                 Enemy nearest = null;
@@ -139,7 +139,7 @@ namespace Meltavik
                 for (int i = 0; i < enemies.Count; i++)
                 {
                     Enemy e = enemies[i];
-                    if (e == null || e == cur || e.hp <= 0f) continue;
+                    if (e == null || struck.Contains(e) || e.hp <= 0f) continue;
                     // 隔墙的敌人不跳 —— 链电也不能穿墙
                     ArenaGrid a = GameBootstrap.Arena;
                     if (a != null && a.SegmentHitsWall(from, e.transform.position)) continue;
@@ -153,7 +153,7 @@ namespace Meltavik
                 nearest.TakeDamage(dmg, false, "chain");
                 Fx.Flash(to, new Color(0.55f, 0.92f, 1f), 1.7f, 0.12f, 2.5f);
                 from = to;
-                cur = nearest;
+                struck.Add(nearest);
             }
         }
     }

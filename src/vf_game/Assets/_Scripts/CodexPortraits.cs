@@ -200,9 +200,9 @@ namespace Meltavik
                 Trace.Log("PORTRAIT dump " + path);
             }
 
-            if (markerA != null) Object.Destroy(markerA);
-            if (markerB != null) Object.Destroy(markerB);
-            Object.Destroy(go);
+            if (markerA != null) Object.DestroyImmediate(markerA);
+            if (markerB != null) Object.DestroyImmediate(markerB);
+            Object.DestroyImmediate(go);
         }
 
         GameObject Marker(Vector3 pos)

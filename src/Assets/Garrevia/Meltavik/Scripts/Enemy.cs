@@ -604,6 +604,7 @@ namespace Meltavik
             _bodyRenderer.GetPropertyBlock(_mpb);
             if (t <= 0f)
             {
+                _mpb.Clear();
                 _mpb.SetColor("_Color", _bodyBase);
                 _bodyRenderer.SetPropertyBlock(_mpb);
                 return;
