@@ -250,15 +250,19 @@ namespace Meltavik.Tests
             foreach (Enemy e in Rm.Enemies.ToList()) UObject.DestroyImmediate(e.gameObject);
             Pc.ApplyUpgrade(UpgradeId.Pierce, out _);
             Vector3 x = Vector3.right, s = Cell(c => Arena.LineOfSight(c - x, c + x * 10f));
+            Enemy corpse = Spawn(K.Chaser, s + x, 5f);
             Enemy[] line = { Spawn(K.Brute, s + x * 2f, 1000f), Spawn(K.Brute, s + x * 4f, 1000f), Spawn(K.Brute, s + x * 6f, 1000f) };
             Func<Projectile> shoot = () => Projectile.Spawn(s, x, Pc.ProjSpeed, Pc.Damage, 1f, Pc.Pierce, 0.3f);
+            shoot().Step(0.05f);                     // kills the chaser, through pierce into the first
+            Assert.True(corpse.hp <= 0f);
+            // the chaser stays listed until the frame ends; the next bolt passes it by
             Assert.False(shoot().Step(0.3f));        // the first, the second through pierce, spent
-            Assert.Equal(new[] { 988f, 988f, 1000f }, line.Select(e => e.hp));
+            Assert.Equal(new[] { 976f, 988f, 1000f }, line.Select(e => e.hp));
 
             for (int i = 0; i < 6; i++) Pc.ApplyUpgrade(UpgradeId.CritMatrix, out _);
             Assert.Equal(0.85f, Pc.CritChance);
             for (int i = 0; i < 8; i++) shoot().Step(0.3f);
-            float crits = (988f - line[0].hp - 8 * 12f) / (12f * 1.4f);   // a crit hits 2.4x
+            float crits = (976f - line[0].hp - 8 * 12f) / (12f * 1.4f);   // a crit hits 2.4x
             Assert.Equal(Math.Round(crits), crits, 3);
             Assert.InRange(crits, 4f, 8f);
             foreach (Enemy e in line) UObject.DestroyImmediate(e.gameObject);
@@ -280,8 +284,8 @@ namespace Meltavik.Tests
             Assert.True(dealt >= 12f, "no hit");
             Assert.Equal(dealt * 0.55f, arcHp - arc[0].hp, 2);
 
-            // Eleven bolts landed, most through pierce on two foes: eleven shots hit, and the run record holds.
-            RunTelemetry.OnShotsFired(11);
+            // Twelve bolts landed, most through pierce on two foes: twelve shots hit, and the run record holds.
+            RunTelemetry.OnShotsFired(12);
             Rm.OnDeath();
             Assert.Null(RunTelemetry.LastRecord.Validate());
             host.Quit();
@@ -336,6 +340,10 @@ namespace Meltavik.Tests
             RunManager.GodMode = false;
             Pc.TakeDamage(999f);
             Assert.Equal(Pc.MaxHp * 0.25f, Pc.Hp);
+            Pc.TakeDamage(999f);
+            Assert.Equal(RunState.Running, Rm.State);
+            host.Command("press Space");                // a dash keeps the longer window
+            host.Command("wait 0.5");
             Pc.TakeDamage(999f);
             Assert.Equal(RunState.Running, Rm.State);
             Run(host, 1.5f, null);

@@ -120,7 +120,7 @@ namespace Meltavik
                 _dashDir = input.sqrMagnitude > 0.01f ? input.normalized : transform.forward;
                 _dashTimer = DashDuration;
                 _dashCdTimer = DashCooldown;
-                _iframe = DashIFrames;
+                _iframe = Mathf.Max(_iframe, DashIFrames);
                 Fx.Burst(transform.position - _dashDir * 0.4f, new Color(0.4f, 0.9f, 1f), 9, 7f, 0.7f, 0.32f, 2f);
                 if (HasWake) Wake.Spawn(transform.position, _dashDir);
                 Fx.Flash(transform.position, new Color(0.45f, 0.95f, 1f), 3.2f, 0.2f, 2.4f);

@@ -83,7 +83,7 @@ namespace Meltavik
             for (int i = 0; i < enemies.Count; i++)
             {
                 Enemy e = enemies[i];
-                if (e == null || _hit.Contains(e)) continue;
+                if (e == null || e.hp <= 0f || _hit.Contains(e)) continue;
                 Vector3 closest = ArenaGrid.ClosestOnSegment(from, to, e.transform.position);
                 Vector3 d = e.transform.position - closest;
                 d.y = 0f;

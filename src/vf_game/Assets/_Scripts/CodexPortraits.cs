@@ -66,7 +66,7 @@ namespace Meltavik
             if (_cam == null) Build();
             for (int i = 0; i < Kinds.Length; i++)
                 if (!_tex.ContainsKey(Kinds[i])) Capture(Kinds[i]);
-            if (_tex.Count >= Kinds.Length) enabled = false;
+            if (_tex.Count >= Kinds.Length) { enabled = false; _rig.SetActive(false); }
         }
 
         void Build()
@@ -104,7 +104,7 @@ namespace Meltavik
             _disc = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
             GameBootstrap.KillCollider(_disc);
             _disc.name = "Codex Stage";
-            _disc.transform.SetParent(_rig.transform, false);
+            _disc.transform.SetParent(transform, false);
             _disc.transform.position = Stage + Vector3.up * -0.03f;
             _disc.transform.localScale = new Vector3(2.4f, 0.01f, 2.4f);
             var dr = _disc.GetComponent<MeshRenderer>();
@@ -149,7 +149,7 @@ namespace Meltavik
             }
 
             var centre = b.center + Vector3.down * (r * 0.04f);
-            var rot = Quaternion.LookRotation(new Vector3(0.44f, 0.22f, -1f).normalized, Vector3.up);
+            var rot = Quaternion.LookRotation(new Vector3(-0.44f, -0.22f, 1f).normalized, Vector3.up);
             _cam.transform.rotation = rot;
             _cam.transform.position = centre - rot * Vector3.forward * 24f;
 
