@@ -63,6 +63,14 @@ namespace Meltavik.Tests
             return Directory.GetFiles(relay.Store, prefix + "*.json");
         }
 
+        // Types `text` into the open panel's message field and clicks SEND REPORT.
+        static void Report(PlayerHost host, string text)
+        {
+            Assert.True(Fresh.Click(host, l => l.StartsWith("field ")));   // the message, drawn before the contact field
+            host.Command("type " + text);
+            Assert.True(Fresh.Click(host, "SEND REPORT"));
+        }
+
         // Ends the current run the way a lethal hit does.
         static void Die(PlayerHost host)
         {
@@ -91,9 +99,7 @@ namespace Meltavik.Tests
                 Assert.Empty(Stored(relay, "feedback-"));
                 Assert.DoesNotContain("SENDING", host.Screen());
 
-                Assert.True(Fresh.Click(host, l => l.StartsWith("field ")));   // the message, drawn before the contact field
-                host.Command("type drone clips through the pillars");
-                Assert.True(Fresh.Click(host, "SEND REPORT"));
+                Report(host, "drone clips through the pillars");
                 Assert.True(Until(host, () => host.Screen().Contains("REPORT SENT")));
                 string file = Assert.Single(Stored(relay, "feedback-"));
                 string id = Path.GetFileNameWithoutExtension(file).Substring("feedback-".Length);
@@ -101,9 +107,7 @@ namespace Meltavik.Tests
                 Assert.Contains("\"message\":\"drone clips through the pillars\"", File.ReadAllText(file));
 
                 relay.Fail = 503;
-                Assert.True(Fresh.Click(host, l => l.StartsWith("field ")));
-                host.Command("type aim snaps late");
-                Assert.True(Fresh.Click(host, "SEND REPORT"));
+                Report(host, "aim snaps late");
                 Assert.True(Until(host, () => host.Screen().Contains("OFFLINE (503)")));
                 Assert.Contains("aim snaps late", host.Screen());
                 Assert.Single(Stored(relay, "feedback-"));
@@ -177,9 +181,7 @@ namespace Meltavik.Tests
                 Onboarding.Dismiss();
                 host.Command("press F8");
                 host.Command("wait 0.2");
-                Assert.True(Fresh.Click(host, l => l.StartsWith("field ")));
-                host.Command("type shots clip the rail");
-                Assert.True(Fresh.Click(host, "SEND REPORT"));
+                Report(host, "shots clip the rail");
                 Assert.True(Until(host, () => host.Screen().Contains("REPORT SENT")));
                 host.Quit();
 
@@ -202,7 +204,7 @@ namespace Meltavik.Tests
             PlayerHost host = Fresh.Host(dir);
             host.Command("wait 1");
             host.Quit();
-            Assert.Contains("CRASH AUTO suppressed", File.ReadAllText(Path.Combine(dir, "vf-trace.txt")));
+            Assert.Contains("CRASH AUTO suppressed", File.ReadAllText(Trace.FilePath));
         }
     }
 }
