@@ -6,7 +6,7 @@ namespace Meltavik
     public class Drone : MonoBehaviour
     {
         private float _angle;
-        private float _fire;
+        private float _fireTimer;
         private Transform _body;
 
         public static void Spawn()
@@ -24,7 +24,7 @@ namespace Meltavik
             GlowSprite.Attach(go.transform, Vector3.zero, new Color(0.5f, 0.95f, 1f), 1.6f, 0.7f);
             var d = go.AddComponent<Drone>();
             d._body = body.transform;
-            d._fire = 0.4f;
+            d._fireTimer = 0.4f;
         }
 
         void Update()
@@ -40,14 +40,14 @@ namespace Meltavik
             transform.position = Vector3.Lerp(transform.position, target, 1f - Mathf.Exp(-11f * dt));
             if (_body != null) _body.Rotate(0f, 300f * dt, 0f, Space.Self);
 
-            _fire -= dt;
-            if (_fire > 0f) return;
+            _fireTimer -= dt;
+            if (_fireTimer > 0f) return;
             var e = pc.NearestEnemy(18f);
             if (e == null) return;
             var dir = e.transform.position - transform.position;
             dir.y = 0f;
             if (dir.sqrMagnitude < 0.0001f) return;
-            _fire = 0.55f;          // ~1.8 shots/s
+            _fireTimer = 0.55f;          // ~1.8 shots/s
             dir.Normalize();
             Projectile.Spawn(transform.position + dir * 0.55f, dir, 26f,
                 Mathf.Max(4f, pc.Damage * 0.45f), 1.1f, 0, 0.22f, "drone");

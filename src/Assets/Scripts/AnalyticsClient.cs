@@ -83,10 +83,10 @@ namespace Meltavik
         // removes the file, anything else keeps it for the next start.
         private static IEnumerator PostRoutine(string path)
         {
-            string name = Path.GetFileNameWithoutExtension(path);
+            string id = Path.GetFileNameWithoutExtension(path);
             string json;
             try { json = File.ReadAllText(path); }
-            catch (Exception e) { Trace.Log("ANALYTICS run read failed id=" + name + " " + e.Message); yield break; }
+            catch (Exception e) { Trace.Log("ANALYTICS run read failed id=" + id + " " + e.Message); yield break; }
 
             int code;
             string error, response;
@@ -104,11 +104,11 @@ namespace Meltavik
             if (ok || code == 400)
             {
                 try { File.Delete(path); } catch (Exception) { }
-                Trace.Log(ok ? "ANALYTICS run sent id=" + name + " code=" + code
-                             : "ANALYTICS run refused id=" + name + " code=400 " + response);
+                Trace.Log(ok ? "ANALYTICS run sent id=" + id + " code=" + code
+                             : "ANALYTICS run refused id=" + id + " code=400 " + response);
                 yield break;
             }
-            Trace.Log("ANALYTICS run kept id=" + name + " code=" + code + " err=" + (error ?? "-"));
+            Trace.Log("ANALYTICS run kept id=" + id + " code=" + code + " err=" + (error ?? "-"));
         }
     }
 }

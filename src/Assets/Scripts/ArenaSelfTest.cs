@@ -177,7 +177,7 @@ namespace Meltavik
             float[] wants = { 0f, 1.0f, 3.0f, 5.0f, 6.9f };
             int wrongDistance = 0;
             int safeTested = 0;
-            float worstOvershot = float.MaxValue;
+            float closestPlaced = float.MaxValue;
             int strideSafe = Mathf.Max(1, 36 / 8);
             for (int z = 0; z < 36; z += strideSafe)
                 for (int x = 0; x < 36; x += strideSafe)
@@ -192,7 +192,7 @@ namespace Meltavik
                             Vector3 placed = g.SafePoint(start, center, 7f);
                             safeTested++;
                             float gap = Flat(placed, center);
-                            if (gap < worstOvershot) worstOvershot = gap;
+                            if (gap < closestPlaced) closestPlaced = gap;
                             if (gap + 0.01f < 7f || !g.WalkableAt(placed)) wrongDistance++;
                         }
                 }
@@ -200,7 +200,7 @@ namespace Meltavik
             {
                 Trace.Log(tag + "FAIL safe-point pushed " + wrongDistance + "/" + safeTested
                     + " bodies inside the " + 7f.ToString("0.0")
-                    + " m radius (closest=" + worstOvershot.ToString("0.00") + " m)");
+                    + " m radius (closest=" + closestPlaced.ToString("0.00") + " m)");
                 fails++;
             }
 
@@ -215,8 +215,8 @@ namespace Meltavik
                     Vector3 far = player + new Vector3(0f, 0f, 14f);
                     if (!g.WalkableAt(far)) continue;
                     placements++;
-                    Vector3 unmoved = g.SafePoint(far, player, 7f) - far;
-                    if (unmoved.sqrMagnitude > 1e-6f) moved++;
+                    Vector3 shift = g.SafePoint(far, player, 7f) - far;
+                    if (shift.sqrMagnitude > 1e-6f) moved++;
                 }
             if (moved > 0)
             {
@@ -255,7 +255,7 @@ namespace Meltavik
             }
 
             if (fails == 0)
-                Trace.Log(tag + "placed-safe closest=" + worstOvershot.ToString("0.00") + " m probes=" + safeTested
+                Trace.Log(tag + "placed-safe closest=" + closestPlaced.ToString("0.00") + " m probes=" + safeTested
                     + " warden-ring=" + ringTried + " untouched=" + placements);
 
             if (fails == 0)

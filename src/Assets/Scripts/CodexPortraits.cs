@@ -216,10 +216,10 @@ namespace Meltavik
             return m;
         }
 
-        static void SetColor(GameObject q, Color c)
+        static void SetColor(GameObject marker, Color c)
         {
-            if (q == null) return;
-            var mr = q.GetComponent<MeshRenderer>();
+            if (marker == null) return;
+            var mr = marker.GetComponent<MeshRenderer>();
             if (mr != null) mr.sharedMaterial = GameBootstrap.MakeMat(c, 2.2f, 0f, 0.10f);
         }
 

@@ -76,9 +76,9 @@ namespace Meltavik
                 dir.y *= 0.45f;
                 if (dir.sqrMagnitude < 0.0001f) dir = Vector3.up;
                 dir.Normalize();
-                float hue = 0.7f + 0.1f * Random.Range(0, 6);
+                float brightness = 0.7f + 0.1f * Random.Range(0, 6);
                 Spawn(pos + dir * Random.Range(0.05f, 0.35f), dir * speed * Random.Range(0.55f, 1.45f), color,
-                    size * Random.Range(0.6f, 1.35f), life * Random.Range(0.6f, 1.3f), intensity * hue, 3.2f);
+                    size * Random.Range(0.6f, 1.35f), life * Random.Range(0.6f, 1.3f), intensity * brightness, 3.2f);
             }
         }
 

@@ -164,7 +164,7 @@ namespace Meltavik
             if (_iframe < 0.5f) _iframe = 0.5f;
             RecoverNotice = 2.6f;
             Fx.Flash(safe, new Color(0.55f, 0.95f, 1f), 3.4f, 0.3f, 2.4f);
-            if (GameBootstrap.I != null) GameBootstrap.I.Shake(DashDuration);
+            if (GameBootstrap.I != null) GameBootstrap.I.Shake(0.16f);
             Trace.Log("RECOVER reason=" + reason + " from=" + from.x.ToString("0.00") + "," + from.z.ToString("0.00")
                 + " to=" + safe.x.ToString("0.00") + "," + safe.z.ToString("0.00") + " t=" + Time.time.ToString("0.00"));
         }
@@ -206,8 +206,8 @@ namespace Meltavik
             {
                 var target = Quaternion.LookRotation(dir);
                 // turn fast — twitchier input, twitchier ship
-                float lerp = Quaternion.Angle(transform.rotation, target) > 32f ? 45f : 26f;
-                transform.rotation = Quaternion.Slerp(transform.rotation, target, 1f - Mathf.Exp(-lerp * dt));
+                float turnRate = Quaternion.Angle(transform.rotation, target) > 32f ? 45f : 26f;
+                transform.rotation = Quaternion.Slerp(transform.rotation, target, 1f - Mathf.Exp(-turnRate * dt));
             }
 
             // reticle sits on what the bolt is heading for — the soft-lock target, or the aim point
@@ -340,7 +340,7 @@ namespace Meltavik
                 if (d > boundSqr || d < 0.01f) continue;
                 if (d < da) { b = a; db = da; a = e; da = d; } else if (d < db) { b = e; db = d; }
             }
-            int st = 0;
+            int seekersFired = 0;
             for (int copy = 0; copy < 2; copy++)
             {
                 var tg = copy == 0 ? a : b; if (tg == null) continue;
@@ -348,10 +348,10 @@ namespace Meltavik
                 var d = to.normalized;
                 Projectile.Spawn(transform.position + d * 0.95f + Vector3.up * 0.12f, d, ProjSpeed * 0.92f, Damage * 0.8f,
                                  0.6f + Range / Mathf.Max(1f, ProjSpeed), 1, 0.34f, "bolt");
-                st++;
+                seekersFired++;
             }
-            RunTelemetry.OnShotsFired(st);
-            if (st > 0) Fx.Flash(transform.position + Vector3.up * 0.3f, new Color(1f, 0.81f, 0.36f), 2f, 0.12f, 2.4f);
+            RunTelemetry.OnShotsFired(seekersFired);
+            if (seekersFired > 0) Fx.Flash(transform.position + Vector3.up * 0.3f, new Color(1f, 0.81f, 0.36f), 2f, 0.12f, 2.4f);
         }
 
         public Enemy NearestEnemy(float range)

@@ -194,7 +194,7 @@ namespace Meltavik
         {
             // Warm pad: three soft low sines (root, fifth, octave) under a slow
             // swell. Loops so the night never "rests".
-            var amb = Synth("amb", 8f, t =>
+            var ambClip = Synth("amb", 8f, t =>
             {
                 float lfo = 0.72f + 0.28f * Mathf.Sin(Mathf.PI * 2 * 0.125f * t); // slow swell/breathe
                 float a = Mathf.Sin(Mathf.PI * 2 * 55f * t) * 0.5f;  // A1 root
@@ -202,21 +202,21 @@ namespace Meltavik
                 float c = Mathf.Sin(Mathf.PI * 2 * 110f * t + Mathf.Sin(Mathf.PI * 2 * 0.25f * t)) * 0.22f;
                 return (a + b + c) * lfo;
             });
-            var amb1 = new GameObject("Ambient"); amb1.transform.SetParent(transform, false);
-            _ambient = amb1.AddComponent<AudioSource>();
-            _ambient.clip = amb; _ambient.loop = true; _ambient.volume = 0f; _ambient.Play();
+            var ambGo = new GameObject("Ambient"); ambGo.transform.SetParent(transform, false);
+            _ambient = ambGo.AddComponent<AudioSource>();
+            _ambient.clip = ambClip; _ambient.loop = true; _ambient.volume = 0f; _ambient.Play();
 
             // Chaos layer: dissonant tremolo that swells with Chaos.
-            var cha = Synth("chaos", 4f, t =>
+            var chaosClip = Synth("chaos", 4f, t =>
             {
                 float f1 = Mathf.Sin(Mathf.PI * 2 * 110f * t) * 0.4f;
                 float f2 = Mathf.Sin(Mathf.PI * 2 * 165f * t) * 0.3f;
                 float f3 = Mathf.Sin(Mathf.PI * 2 * 220.25f * t) * 0.2f;
                 return f1 + f2 + f3;
             });
-            var cha1 = new GameObject("ChaosLayer"); cha1.transform.SetParent(transform, false);
-            _chaos = cha1.AddComponent<AudioSource>();
-            _chaos.clip = cha; _chaos.loop = true; _chaos.volume = 0f; _chaos.Play();
+            var chaosGo = new GameObject("ChaosLayer"); chaosGo.transform.SetParent(transform, false);
+            _chaos = chaosGo.AddComponent<AudioSource>();
+            _chaos.clip = chaosClip; _chaos.loop = true; _chaos.volume = 0f; _chaos.Play();
         }
 
         void Update()

@@ -110,7 +110,8 @@ namespace Meltavik
                     Chain(chainFrom, dmgV * player.ChainMult, player.ChainTargets, e);
 
                 if (pierce <= 0)
-                {                    Fx.Flash(transform.position, new Color(0.55f, 0.95f, 1f), 1.1f, 0.11f, 2.4f);
+                {
+                    Fx.Flash(transform.position, new Color(0.55f, 0.95f, 1f), 1.1f, 0.11f, 2.4f);
                     Retire();
                     return false;
                 }
@@ -126,12 +127,12 @@ namespace Meltavik
             Destroy(gameObject);
         }
 
-        void Chain(Vector3 from, float dmg, int count, Enemy source)
+        void Chain(Vector3 from, float dmg, int count, Enemy firstHit)
         {
             RunManager run = RunManager.I;
             if (run == null) return;
             List<Enemy> enemies = run.Enemies;
-            List<Enemy> struck = new List<Enemy> { source };
+            List<Enemy> struck = new List<Enemy> { firstHit };
             for (int n = 0; n < count; n++)
             {
                 Enemy nearest = null;
