@@ -14,12 +14,12 @@ namespace Meltavik
 
         // "Who fired this" — the Enemy.Kind of the shooter, passed on to the
         // player's damage handler.
-        public System.Nullable<Enemy.Kind> ownerKind;
+        public Enemy.Kind? ownerKind;
 
         static Material _mat;
         bool _spent;
 
-        public static EnemyBolt Spawn(Vector3 pos, Vector3 dir, float speed, float damage, float life, Color tint, System.Nullable<Enemy.Kind> ownerKind = null)
+        public static EnemyBolt Spawn(Vector3 pos, Vector3 dir, float speed, float damage, float life, Color tint, Enemy.Kind? ownerKind = null)
         {
             if (_mat == null)
                 _mat = GameBootstrap.MakeMat(new Color(0.55f, 1f, 0.50f), 2.4f, 0.10f, 0.3f);

@@ -158,8 +158,7 @@ namespace Meltavik
             var m = Resources.Load<Material>("Meltavik/mat_" + key);
             if (m != null) return m;
             Debug.LogWarning("[Meltavik] Missing material 'mat_" + key + "', generating fallback.");
-            var g = MakeMat(c, emission);
-            return g;
+            return MakeMat(c, emission);
         }
 
         public static Material MakeMat(Color c, float emission, float metallic = 0.25f, float smooth = 0.45f)

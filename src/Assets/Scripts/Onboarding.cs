@@ -171,8 +171,7 @@ namespace Meltavik
             GUI.Label(b.TryLabel, "FOR THIS BUILD, TRY TO", Scaled(_micro, 10, k));
             for (int i = 0; i < 4; i++)
             {
-                var st = Scaled(_bullet, 13, k);
-                GUI.Label(b.Bullets[i], "·  " + Bullets[i], st);
+                GUI.Label(b.Bullets[i], "·  " + Bullets[i], Scaled(_bullet, 13, k));
             }
 
             if (VfUi.Button(b.Button, "GOT IT — DEPLOY ME", true)) Dismiss();

@@ -181,9 +181,8 @@ namespace Meltavik
         _perfTime += dt;
         if (_perfTime >= 5f)
         {
-          string spatial = "";
           Debug.Log("[PERF] t=" + RunTime.ToString("0") + "s fps=" + (_perfFrames / _perfTime).ToString("0.0")
-                    + " enemies=" + Enemies.Count + " proj=" + Projectiles.Count + " orbs=" + Orbs.Count + spatial);
+                    + " enemies=" + Enemies.Count + " proj=" + Projectiles.Count + " orbs=" + Orbs.Count);
           _perfFrames = 0; _perfTime = 0f;
         }
       }
@@ -352,10 +351,10 @@ namespace Meltavik
       // These spawns keep the player's clearance too, so move them onto a safe point.
       if (arena != null && PlayerController.I != null)
       {
-        Vector3 dc = PlayerController.I.transform.position;
-        float before = ArenaGrid.GroundDistance(pos, dc);
-        pos = arena.SafePoint(pos, dc, 7f);
-        float after = ArenaGrid.GroundDistance(pos, dc);
+        Vector3 playerPos = PlayerController.I.transform.position;
+        float before = ArenaGrid.GroundDistance(pos, playerPos);
+        pos = arena.SafePoint(pos, playerPos, 7f);
+        float after = ArenaGrid.GroundDistance(pos, playerPos);
         if (after > before + 0.01f)
           Trace.Log("SPAWN guard kind=" + kind + " moved " + before.ToString("0.00") + " -> " + after.ToString("0.00") + " m from the player");
       }

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace Meltavik
 {
-    // THE MOMENT. release-notes-performance-prestige.md:
+    // From the release notes:
     // "If this screen is not special, the meta game above it cannot feel
     // special."
     //

@@ -90,8 +90,8 @@ namespace Meltavik
         {
             // Two 16-bit draws make the full 32 bits.
             int hi = Random.Range(0, 1 << 16);
-            uint lo = (uint)Random.Range(0, 1 << 16);
-            return ((uint)((hi << 16) | (int)lo)).ToString("x8");
+            int lo = Random.Range(0, 1 << 16);
+            return ((uint)((hi << 16) | lo)).ToString("x8");
         }
 
         static bool IsHex8(string value)

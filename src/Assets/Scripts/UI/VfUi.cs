@@ -8,15 +8,15 @@ namespace Meltavik
     /// </summary>
     public static class VfUi
     {
-        static UnityEngine.Texture2D _white;
-        public static UnityEngine.Color Panel { get { return GameHUD.PanelCol; } }
-        public static UnityEngine.Color Cyan { get { return GameHUD.Cyan; } }
-        public static UnityEngine.Color Violet { get { return GameHUD.Violet; } }
-        public static UnityEngine.Color Amber { get { return GameHUD.Amber; } }
-        public static UnityEngine.Color Red { get { return GameHUD.Red; } }
-        public static UnityEngine.Color Text { get { return GameHUD.Text; } }
-        public static UnityEngine.Color Dim { get { return GameHUD.Dim; } }
-        public static UnityEngine.Color Track { get { return GameHUD.Track; } }
+        static Texture2D _white;
+        public static Color Panel { get { return GameHUD.PanelCol; } }
+        public static Color Cyan { get { return GameHUD.Cyan; } }
+        public static Color Violet { get { return GameHUD.Violet; } }
+        public static Color Amber { get { return GameHUD.Amber; } }
+        public static Color Red { get { return GameHUD.Red; } }
+        public static Color Text { get { return GameHUD.Text; } }
+        public static Color Dim { get { return GameHUD.Dim; } }
+        public static Color Track { get { return GameHUD.Track; } }
 
         public static Texture2D White
         {

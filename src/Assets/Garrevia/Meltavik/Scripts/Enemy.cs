@@ -59,7 +59,7 @@ namespace Meltavik
         {
             var root = new GameObject("Swarm_" + kind + (elite ? "_Elite" : ""));
 
-            var rootFilter = root.AddComponent<MeshFilter>();
+            root.AddComponent<MeshFilter>();
             var rootRen = root.AddComponent<MeshRenderer>();
             rootRen.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;
 
