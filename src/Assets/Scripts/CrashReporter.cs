@@ -24,9 +24,6 @@ namespace Meltavik {
         const int MaxDumps = 5;
         const int PrevMirrorMaxBytes = 65536;
 
-        const string BuildVersion = "0.15.3";
-        const string BuildStamp = "27 Oct 2026 19:22";
-
         static readonly string[] CrashMarkers = new string[] {
             "crash!!!", "received signal", "sigsegv", "sigabrt", "sigbus", "sigill",
             "nullreferenceexception", "stackoverflow", "outofmemory", "unhandled exception",
@@ -38,7 +35,7 @@ namespace Meltavik {
         };
 
         static CrashReporter _instance;
-        static string _bootPrevRaw;
+        static string _bootPrevTail;
         static bool _markerChecked;
         string _phase = "menu";
         string _startedAt;
@@ -104,7 +101,7 @@ namespace Meltavik {
             // read the previous session's copy before that happens.
             if (!string.IsNullOrEmpty(_previousRaw)) {
                 try {
-                    _bootPrevRaw = ReadTailText(PrevTailPath, PrevMirrorMaxBytes);
+                    _bootPrevTail = ReadTailText(PrevTailPath, PrevMirrorMaxBytes);
                 } catch (Exception e) { Trace.Log("CRASH prev-mirror read failed: " + e.Message); }
             }
 
@@ -215,9 +212,9 @@ namespace Meltavik {
             StringBuilder sb = new StringBuilder(4096);
             sb.Append('{');
             sb.Append("\"v\":1,\"build\":");
-            Esc(sb, BuildVersion);
+            Esc(sb, BuildInfo.Version);
             sb.Append(",\"bstamp\":");
-            Esc(sb, BuildStamp);
+            Esc(sb, BuildInfo.BuildStamp);
             sb.Append(",\"startedAt\":");
             Esc(sb, _startedAt);
             sb.Append(",\"phase\":");
@@ -384,8 +381,8 @@ namespace Meltavik {
 
         static List<string> ReadPrevLogTail(out string usedPath) {
             usedPath = null;
-            if (!string.IsNullOrEmpty(_bootPrevRaw)) {
-                List<string> lines = SanitiseTail(_bootPrevRaw);
+            if (!string.IsNullOrEmpty(_bootPrevTail)) {
+                List<string> lines = SanitiseTail(_bootPrevTail);
                 if (lines != null && lines.Count > 0) {
                     usedPath = PrevTailPath + "#boot";
                     return lines;
@@ -428,7 +425,7 @@ namespace Meltavik {
                 lines.AddRange(reportLog);
                 hasTail = true;
             }
-            AddSnapshotLines(lines, _bootPrevRaw, ref hasTail);
+            AddSnapshotLines(lines, _bootPrevTail, ref hasTail);
             List<string> candidates = PrevLogCandidates();
             for (int i = 0; i < candidates.Count; i++) {
                 AddSnapshotLines(lines, ReadTailText(candidates[i], PrevMirrorMaxBytes), ref hasTail);
@@ -549,9 +546,9 @@ namespace Meltavik {
             StringBuilder sb = new StringBuilder(320);
             sb.Append('{');
             sb.Append("\"build\":");
-            Esc(sb, parsed ? prev.Build : BuildVersion);
+            Esc(sb, parsed ? prev.Build : BuildInfo.Version);
             sb.Append(",\"bstamp\":");
-            Esc(sb, parsed ? prev.Bstamp : BuildStamp);
+            Esc(sb, parsed ? prev.Bstamp : BuildInfo.BuildStamp);
             sb.Append(",\"phase\":");
             Esc(sb, parsed ? prev.Phase : "unknown");
             sb.Append(",\"platform\":");

@@ -23,7 +23,7 @@ namespace Meltavik
 
         static TreeNode[,] BuildTree()
         {
-            var t = new TreeNode[3, 4];
+            var t = new TreeNode[3, TierCount];
             t[0, 0] = new TreeNode { Branch = Branch.Bulwark, Tier = 1, Glyph = "HUL", Name = "HULL PLATING", Desc = "+12 max hull", Cost = 150 };
             t[0, 1] = new TreeNode { Branch = Branch.Bulwark, Tier = 2, Glyph = "PLT", Name = "PLATE WELD", Desc = "+18 max hull, deploy repaired", Cost = 400 };
             t[0, 2] = new TreeNode { Branch = Branch.Bulwark, Tier = 3, Glyph = "INS", Name = "SALVAGE INSURANCE", Desc = "Dying keeps 25% of the haul", Cost = 900 };

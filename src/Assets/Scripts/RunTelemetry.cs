@@ -154,8 +154,8 @@ namespace Meltavik
             rec.StartedAt = utc.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
             rec.Id = utc.ToString("yyyyMMddTHHmmssZ", CultureInfo.InvariantCulture) + "-" + RandomHex6();
             rec.Tester = Settings.TesterId;
-            rec.Build = "0.15.3";
-            rec.Bstamp = "27 Oct 2026 19:22";
+            rec.Build = BuildInfo.Version;
+            rec.Bstamp = BuildInfo.BuildStamp;
             rec.Plat = PlatformName();
             rec.Layout = LayoutName();
             rec.Seed = SeedValue();
@@ -234,7 +234,7 @@ namespace Meltavik
         void AddTick()
         {
             RunRecord rec = _rec;
-            if (rec == null || rec.Ticks.Count >= 360) return;
+            if (rec == null || rec.Ticks.Count >= RunRecord.MaxTicks) return;
             RunManager rm = RunManager.I;
             int t = Mathf.RoundToInt(rm != null ? rm.RunTime : _runClock);
             int level = rm != null ? Mathf.Max(1, rm.Level) : 1;
@@ -249,7 +249,7 @@ namespace Meltavik
         {
             if (_instance == null || _instance._rec == null) return;
             List<RunRecord.RunTick> ticks = _instance._rec.Ticks;
-            if (ticks.Count >= 360) return;
+            if (ticks.Count >= RunRecord.MaxTicks) return;
             ticks.Add(new RunRecord.RunTick(t, Mathf.Max(1, level), Mathf.Max(0, live), Mathf.Max(0, dmg)));
         }
 

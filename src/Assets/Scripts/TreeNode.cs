@@ -9,6 +9,6 @@ namespace Meltavik
         public string Glyph;
         public int Cost;
 
-        public bool Capstone { get { return Tier == 4; } }
+        public bool Capstone { get { return Tier == Meta.TierCount; } }
     }
 }

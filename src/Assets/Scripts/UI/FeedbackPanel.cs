@@ -462,9 +462,7 @@ namespace Meltavik
             var sub = clone(_tiny, TextAnchor.UpperLeft);
             sub.normal.textColor = Dim;
             GUI.Label(new Rect(x, y + 34f, w - 46f, 15f), PrivacyLine1, sub);
-            var sub2 = clone(_tiny, TextAnchor.UpperLeft);
-            sub2.normal.textColor = Dim;
-            GUI.Label(new Rect(x, y + 49f, w - 46f, 15f), PrivacyLine2, sub2);
+            GUI.Label(new Rect(x, y + 49f, w - 46f, 15f), PrivacyLine2, sub);
             if (smallButton(new Rect(pr.x + pr.width - padX - 30f, y + 1f, 30f, 28f), "X")) { close(); return; }
 
             // ---- category row: ‹ [value] › ----
@@ -827,7 +825,7 @@ namespace Meltavik
             sb.Append(",\"state\":"); jsonString(sb, runStateName());
             sb.Append(",\"platform\":"); jsonString(sb, Application.platform.ToString());
             sb.Append(",\"screen\":"); jsonString(sb, Screen.width.ToString(CultureInfo.InvariantCulture) + "x" + Screen.height.ToString(CultureInfo.InvariantCulture));
-            sb.Append(",\"buildstamp\":"); jsonString(sb, "27 Oct 2026 19:22");
+            sb.Append(",\"buildstamp\":"); jsonString(sb, BuildInfo.BuildStamp);
 
             var run = RunManager.I;
             sb.Append(",\"run_time\":").Append((run != null ? run.RunTime : 0f).ToString("0.0", CultureInfo.InvariantCulture));
@@ -846,7 +844,7 @@ namespace Meltavik
             var sb = new StringBuilder(1024);
             sb.Append('{');
             sb.Append("\"source\":"); jsonString(sb, "game");
-            sb.Append(",\"version\":"); jsonString(sb, "0.15.3");
+            sb.Append(",\"version\":"); jsonString(sb, BuildInfo.Version);
             sb.Append(",\"category\":"); jsonString(sb, category);
             sb.Append(",\"message\":"); jsonString(sb, message);
             sb.Append(",\"contact\":"); jsonString(sb, contact ?? "");
