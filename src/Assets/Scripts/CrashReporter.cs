@@ -586,7 +586,6 @@ namespace Meltavik {
         static string ClaimMarker(string raw) {
             try {
                 if (string.IsNullOrEmpty(raw)) return null;
-                DeleteQuiet(ReportedPath);
                 WriteAtomic(ReportedPath, raw);
                 return ReportedPath;
             } catch (Exception e) {
